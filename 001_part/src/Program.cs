@@ -48,7 +48,7 @@ internal class Program
             {
                 var path = Path.Combine(dir, name.Name + ".dll");
                 if (File.Exists(path))
-                    return ctx.LoadFromAssemblyPath(path);
+                    return ctx.LoadFromAssemblyPath(Path.GetFullPath(path));
             }
             // Null lets the load fail normally, surfacing as a FileNotFoundException in the catch
             // below.
@@ -80,6 +80,8 @@ internal class Program
         var source = dlls.Select(f => AssemblyDefinition.FromFile(f)).ToList();
 
         Directory.CreateDirectory(output);
+        // Files already in the output folder, with their write times, so only this run's files are counted.
+        var earlier = Directory.GetFiles(output, "*.dll").ToDictionary(f => f, File.GetLastWriteTimeUtc);
         var opts = new GeneratorOptions
         {
             Source = source,
@@ -93,9 +95,10 @@ internal class Program
         gen.AddInteropAssemblyGenerator();
         gen.Run();
 
-        // Counts every DLL in the output folder, including any left from an earlier run, so stale
-        // files can report success.
-        int produced = Directory.GetFiles(output, "*.dll").Length;
+        // Counts the DLLs this run wrote: new files, or files rewritten since the run began. Files
+        // left from an earlier run are not counted.
+        int produced = Directory.GetFiles(output, "*.dll")
+            .Count(f => !earlier.TryGetValue(f, out var t) || File.GetLastWriteTimeUtc(f) != t);
         Console.WriteLine(JsonSerializer.Serialize(new
         {
             ok = produced > 0,
