@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZenraNo.MoonSweepers.Bridge.Protocol;
+using static ZenraNo.MoonSweepers.Bridge.Protocol;
 using MoonCleaners;
 
 namespace ZenraNo.MoonSweepers {

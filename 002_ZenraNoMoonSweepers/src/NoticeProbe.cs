@@ -304,7 +304,7 @@ public class NoticeProbe : MonoBehaviour
         if (s_dustAttempted || _dustAt < 0f || now < _dustAt) return;
         // Set first, so there is one attempt per process whatever the probes or the action do.
         s_dustAttempted = true;
-        DustProbe.Snapshot before = null;
+        FootprintProbe.Capture before = null;
         MoonWorld w;
         Vector3 c;
         string why;
@@ -313,8 +313,7 @@ public class NoticeProbe : MonoBehaviour
         {
             try
             {
-                before = DustProbe.Capture(w, c, "before");
-                DustProbe.Log(before);
+                before = FootprintProbe.Take(w, c, GameActions.PatchWidthMetres);
             }
             catch (Exception e) { Plugin.Logger?.LogError($"DustProbe before failed: {e}"); }
         }
@@ -337,9 +336,8 @@ public class NoticeProbe : MonoBehaviour
         {
             try
             {
-                var after = DustProbe.Capture(w, c, "after");
-                DustProbe.Log(after);
-                DustProbe.LogComparison(before, after);
+                var after = FootprintProbe.TakeAgain(w, before);
+                Trace("footprint: " + FootprintProbe.Report(w, before, after, r.Changed));
             }
             catch (Exception e) { Plugin.Logger?.LogError($"DustProbe after failed: {e}"); }
         }

@@ -88,7 +88,7 @@ namespace ZenraNo.MoonSweepers
         private static bool Physics(string key, string label, float gravityMul, float jumpMul,
                                     float speedMul, float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: true);
+            string why = PlayerFx.Precondition(out var w, needWalker: true);
             if (why != null) return Fail(out text, why);
             // The speed multiplier is read once here. The restore writes this value back, not
             // whatever the game holds at the end.
@@ -124,7 +124,7 @@ namespace ZenraNo.MoonSweepers
         }
         internal static bool LightsOff(float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: true);
+            string why = PlayerFx.Precondition(out var w, needWalker: true);
             if (why != null) return Fail(out text, why);
             // The player is lit by the helmet lamp, so that is what is switched off.
             var lamps = new System.Collections.Generic.List<MoonCleaners.MoonHelmetLamp>();
@@ -165,7 +165,7 @@ namespace ZenraNo.MoonSweepers
         }
         internal static bool ReverseControls(float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: true);
+            string why = PlayerFx.Precondition(out var w, needWalker: true);
             if (why != null) return Fail(out text, why);
             // The walker's movement input is mirrored after the game's own update, so walking
             // and everything built from that input moves the opposite way.
@@ -183,7 +183,7 @@ namespace ZenraNo.MoonSweepers
         /// so it does not overlap that body.</summary>
         internal static bool ToBase(out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: true);
+            string why = PlayerFx.Precondition(out var w, needWalker: true);
             if (why != null) return Fail(out text, why);
             var col = UnityEngine.Object.FindFirstObjectByType<MoonCleaners.MoonCollector>();
             if (col == null) return Fail(out text, "no collector (base) found");
@@ -213,7 +213,7 @@ namespace ZenraNo.MoonSweepers
         }
         internal static bool ToolWidth(float factor, float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var def = HeldTool(out why);
             if (def == null) return Fail(out text, why);
@@ -237,7 +237,7 @@ namespace ZenraNo.MoonSweepers
         }
         internal static bool BagCapacity(float factor, float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var def = HeldTool(out why);
             if (def == null) return Fail(out text, why);
@@ -283,7 +283,7 @@ namespace ZenraNo.MoonSweepers
         }
         internal static bool VehicleSpeed(float factor, float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var world = UnityEngine.Object.FindFirstObjectByType<MoonCleaners.MoonWorld>();
             var v = world == null ? null : MyVehicle(world, out _);
@@ -303,7 +303,7 @@ namespace ZenraNo.MoonSweepers
         }
         internal static bool EmptyHopper(out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var world = UnityEngine.Object.FindFirstObjectByType<MoonCleaners.MoonWorld>();
             string key = null;
@@ -383,7 +383,7 @@ namespace ZenraNo.MoonSweepers
                                    out string text, System.Action extraRestore = null,
                                    System.Action late = null)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             // Real time ignores timeScale, so the animation keeps running when the game is paused
             // or slowed.
@@ -492,7 +492,7 @@ namespace ZenraNo.MoonSweepers
         // transform that gets culled and drawn: the whole frame comes out upside down.
         internal static bool FlipScreen(float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var cam = UnityEngine.Camera.main;
             if (cam == null) return Fail(out text, "Camera.main not available");
@@ -566,7 +566,7 @@ namespace ZenraNo.MoonSweepers
         // added, and taken off at the end, so the shake tracks whatever base FOV the camera has.
         internal static bool Quake(float strength, float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var cam = UnityEngine.Camera.main;
             if (cam == null) return Fail(out text, "Camera.main not available");
@@ -594,7 +594,7 @@ namespace ZenraNo.MoonSweepers
         // ---- robots ----------------------------------------------------------
         internal static bool RobotStrike(float seconds, out string text)
         {
-            string why = PlayerFx.Precondition(out var w, playerMayBeDead: false);
+            string why = PlayerFx.Precondition(out var w, needWalker: false);
             if (why != null) return Fail(out text, why);
             var robots = new System.Collections.Generic.List<MoonCleaners.MoonRobotVacuum>();
             foreach (var r in UnityEngine.Object.FindObjectsByType<MoonCleaners.MoonRobotVacuum>(

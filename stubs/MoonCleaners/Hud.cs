@@ -1,0 +1,234 @@
+// Stand-in for the game's HUD and effects (MoonCleaners.MoonPlayerHud, MoonHudNotice,
+// MoonMoneyPopup, MoonConfetti, MoonTrickBanner, MoonMapScreen).
+using System;
+using System.Globalization;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace MoonCleaners
+{
+    /// <summary>The player's HUD: the notice line, the trick banner and the map button.</summary>
+    public class MoonPlayerHud : MonoBehaviour
+    {
+        private bool _mapWasHeld;
+
+        internal MoonTrickBanner Banner;
+        internal MoonMapScreen Map;
+
+        public MoonHudNotice notice { get; set; }
+        public InputAction mapButton { get; set; }
+
+        private void Awake()
+        {
+            if (mapButton == null) mapButton = new InputAction();
+        }
+
+        private void Update()
+        {
+            bool held = mapButton != null && mapButton.IsPressed();
+            if (held && !_mapWasHeld && Map != null) Map.Toggle();
+            _mapWasHeld = held;
+        }
+    }
+
+    /// <summary>The HUD's notice line: shows a text for some seconds.</summary>
+    public class MoonHudNotice : MonoBehaviour
+    {
+        public string Text { get; private set; }
+        public float Until { get; private set; }
+
+        public bool Showing
+        {
+            get { return !string.IsNullOrEmpty(Text) && Time.unscaledTime < Until; }
+        }
+
+        public void Show(string text, float seconds)
+        {
+            Text = text ?? "";
+            Until = Time.unscaledTime + Math.Max(0f, seconds);
+        }
+
+        private void Update()
+        {
+            if (Text != null && Time.unscaledTime >= Until) Text = null;
+        }
+    }
+
+    /// <summary>A money popup: rises along its up, fades and removes itself after Lifetime seconds.</summary>
+    public class MoonMoneyPopup : MonoBehaviour
+    {
+        internal const float Lifetime = 1.6f;
+        internal const float RiseSpeed = 0.8f;
+
+        internal Vector3 Up;
+
+        public string Text { get; private set; }
+        public bool Positive { get; private set; }
+        public float Age { get; private set; }
+
+        public float Alpha
+        {
+            get { return Math.Max(0f, 1f - Age / Lifetime); }
+        }
+
+        public static MoonMoneyPopup Spawn(Vector3 position, Vector3 up, string text, bool positive)
+        {
+            var go = new GameObject("MoneyPopup");
+            go.transform.position = position;
+            MoonMoneyPopup p = go.AddComponent<MoonMoneyPopup>();
+            p.Up = up.sqrMagnitude > 1e-6f ? up.normalized : Vector3.up;
+            p.Text = text ?? "";
+            p.Positive = positive;
+            return p;
+        }
+
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            Age += dt;
+            transform.position = transform.position + Up * (RiseSpeed * dt);
+            if (Age >= Lifetime) UnityEngine.Object.Destroy(gameObject);
+        }
+    }
+
+    /// <summary>A confetti burst: pieces fly out along a direction, fall back and vanish after Lifetime seconds.</summary>
+    public class MoonConfetti : MonoBehaviour
+    {
+        internal const float Lifetime = 2.5f;
+        internal const int MaxPieces = 500;
+
+        internal Vector3[] Pieces;
+        internal Vector3[] Velocities;
+        internal Vector3 Down;
+
+        public int Count { get; private set; }
+        public float Age { get; private set; }
+
+        public static void Burst(Vector3 position, Vector3 direction, int count)
+        {
+            int n = Math.Max(0, Math.Min(MaxPieces, count));
+            var go = new GameObject("Confetti");
+            go.transform.position = position;
+            MoonConfetti c = go.AddComponent<MoonConfetti>();
+            c.Count = n;
+            c.Pieces = new Vector3[n];
+            c.Velocities = new Vector3[n];
+            c.Down = -Vector3.up;
+            Vector3 dir = direction.sqrMagnitude > 1e-6f ? direction.normalized : Vector3.up;
+            var rng = new System.Random(n * 7919 + 17);
+            for (int i = 0; i < n; i++)
+            {
+                Vector3 jitter = new Vector3((float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f);
+                c.Pieces[i] = position;
+                c.Velocities[i] = (dir + jitter) * (2f + (float)rng.NextDouble() * 2f);
+            }
+        }
+
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            Age += dt;
+            for (int i = 0; i < Count; i++)
+            {
+                Velocities[i] = Velocities[i] + Down * (1.62f * dt);
+                Pieces[i] = Pieces[i] + Velocities[i] * dt;
+            }
+            if (Age >= Lifetime) UnityEngine.Object.Destroy(gameObject);
+        }
+    }
+
+    /// <summary>The trick banner across the HUD.</summary>
+    public class MoonTrickBanner : MonoBehaviour
+    {
+        internal const float Seconds = 3f;
+
+        public string Title { get; private set; }
+        public string Subtitle { get; private set; }
+        public Color Tint { get; private set; }
+        public bool Celebration { get; private set; }
+        public float Until { get; private set; }
+
+        public bool Showing
+        {
+            get { return Title != null && Time.unscaledTime < Until; }
+        }
+
+        public static void Show(string title, string subtitle, Color color, bool celebration)
+        {
+            MoonTrickBanner b = null;
+            MoonPlayerHud hud = UnityEngine.Object.FindFirstObjectByType<MoonPlayerHud>();
+            if (hud != null) b = hud.Banner;
+            if (b == null) b = UnityEngine.Object.FindFirstObjectByType<MoonTrickBanner>();
+            if (b == null) b = new GameObject("TrickBanner").AddComponent<MoonTrickBanner>();
+            b.Title = title ?? "";
+            b.Subtitle = subtitle ?? "";
+            b.Tint = color;
+            b.Celebration = celebration;
+            b.Until = Time.unscaledTime + Seconds;
+            if (celebration)
+            {
+                Camera cam = Camera.main;
+                if (cam != null)
+                    MoonConfetti.Burst(cam.transform.position + cam.transform.forward * 3f, cam.transform.up, 60);
+            }
+        }
+
+        private void Update()
+        {
+            if (Title != null && Time.unscaledTime >= Until) { Title = null; Subtitle = null; }
+        }
+    }
+
+    /// <summary>
+    /// The pause map. Inactive while closed; while open it fills its figures from the world each
+    /// frame (until first opened the texts are empty and the figures 0).
+    /// </summary>
+    public class MoonMapScreen : MonoBehaviour
+    {
+        internal MoonWorld World;
+
+        public TextMeshProUGUI moonPercent { get; set; }
+        public TextMeshProUGUI moonDetail { get; set; }
+        public int statClean { get; private set; }
+        public int statTouched { get; private set; }
+        public int statAvailable { get; private set; }
+        public int statStations { get; private set; }
+
+        public bool IsOpen
+        {
+            get { return gameObject.activeSelf; }
+        }
+
+        internal void Toggle()
+        {
+            bool open = !gameObject.activeSelf;
+            gameObject.SetActive(open);
+            if (open) Fill();
+        }
+
+        private void OnEnable()
+        {
+            Fill();
+        }
+
+        private void Update()
+        {
+            Fill();
+        }
+
+        private void Fill()
+        {
+            if (World == null || World.Regions == null) return;
+            statClean = World.CompletedRegionCount;
+            statTouched = World.TouchedRegionCount;
+            statStations = World.StationGroundCount;
+            statAvailable = World.Regions.Count - statStations;
+            double pct = statAvailable > 0 ? statClean * 100.0 / statAvailable : 0.0;
+            if (moonPercent != null) moonPercent.text = pct.ToString("0.0", CultureInfo.InvariantCulture) + "%";
+            if (moonDetail != null)
+                moonDetail.text = statClean + " of " + statAvailable + " sectors clean, " + statTouched + " touched, "
+                                  + statStations + " station ground";
+        }
+    }
+}
