@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Companion;
+using MoonCleaners;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests.Plugin;
+
+// The plug-in as the program joins it: the example's host boots BepInEx's part and the game, the companion app
+// serves the pipe, and the test pumps the frames. The plug-in's statics allow one start per process, so every
+// plug-in test shares this one host.
+public sealed class HostFixture : IDisposable
+{
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "zenrano-tests-" + Guid.NewGuid().ToString("N"));
+    public string BepInExRoot => Path.Combine(Root, "BepInEx");
+    public readonly Link Companion;
+    private readonly StringWriter _log = new();
+    private readonly TextWriter _console;
+
+    public HostFixture()
+    {
+        // The discovery file lives under LocalApplicationData: a folder of the test's own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        _console = TextWriter.Synchronized(_log);
+        Console.SetOut(_console);
+        Host.Boot(BepInExRoot);
+        Host.StartRound();
+        Companion = new Link();
+        Companion.Start();
+        Pump(() => Companion.IsReady, 30);
+        Assert.True(Companion.IsReady, "the plug-in did not connect to the companion");
+    }
+
+    /// <summary>The plug-in's log so far (BepInEx writes it to the console).</summary>
+    public string Log { get { lock (_console) return _log.ToString(); } }
+
+    /// <summary>Runs frames until the condition holds or the time is up.</summary>
+    public void Pump(Func<bool> until, double seconds)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!until() && DateTime.UtcNow < end)
+        {
+            Host.Frame();
+            Thread.Sleep(2);
+        }
+    }
+
+    public void Frames(double seconds) => Pump(() => false, seconds);
+
+    /// <summary>Sends one command through the companion and runs frames until its result or error line is in.</summary>
+    public JsonElement Command(string action, params (string Name, object? Value)[] parameters)
+    {
+        var args = new Dictionary<string, object?>();
+        foreach (var (name, value) in parameters) args[name] = value;
+        Task<string?> reply = Companion.CommandAsync(action, args, TimeSpan.FromSeconds(60));
+        Pump(() => reply.IsCompleted, 60);
+        Assert.True(reply.IsCompleted && reply.Result != null, action + " got no answer");
+        return JsonDocument.Parse(reply.Result!).RootElement.Clone();
+    }
+
+    /// <summary>A round is running (a fresh one after the menu).</summary>
+    public void EnsureRound()
+    {
+        if (MoonSession.InGame) return;
+        Host.StartRound();
+        Frames(0.2);
+    }
+
+    public void EnsureMenu()
+    {
+        if (SceneManager.GetActiveScene().name != "MainMenu") SceneManager.LoadScene("MainMenu");
+        Frames(0.2);
+    }
+
+    public void Dispose()
+    {
+        Companion.Dispose();
+        Host.Quit();
+    }
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture> { }
+
+public static class Reply
+{
+    public static string Type(this JsonElement e) => e.GetProperty("t").GetString()!;
+    public static bool Ok(this JsonElement e) => e.Type() == "result" && e.GetProperty("ok").GetBoolean();
+    public static string Text(this JsonElement e) => e.GetProperty("message").GetString()!;
+    public static string Code(this JsonElement e) => e.GetProperty("code").GetString()!;
+}
