@@ -93,7 +93,6 @@ internal static class Extras
         {
             string no = Refusal(out MoonWorld world, out string me);
             if (no != null) { line = "REFUSED: " + no + " (nothing bought)"; return false; }
-            if (count < 1 || count > 25) { line = "REFUSED: count must be 1..25 (got " + count + "); nothing bought"; return false; }
             var nodes = MoonUpgradeTree.Nodes;
             if (nodes == null || nodes.Length == 0) { line = "REFUSED: the game lists no tool upgrades (nothing bought)"; return false; }
 
