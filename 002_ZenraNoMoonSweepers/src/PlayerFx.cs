@@ -143,6 +143,9 @@ namespace ZenraNo.MoonSweepers
             // Scales the current multiplier and clamps to 0.1..6: orig 1.5 with factor 5 gives
             // 7.5, written as 6.
             float target = Mathf.Clamp(orig * factor, 0.1f, 6f);
+            // A running effect is only extended and keeps its own target, so that is what the
+            // read-back below confirms.
+            if (Timed.IsActive("pl.speed")) target = orig;
             bool ok = Timed.Start("pl.speed", "speed x" + F(factor), seconds,
                 () => { w.EquipmentSpeedMultiplier = target; return null; },
                 () => { if (Mathf.Abs(w.EquipmentSpeedMultiplier - target) > 0.001f) w.EquipmentSpeedMultiplier = target; },
