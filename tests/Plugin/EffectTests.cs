@@ -21,8 +21,6 @@ public class EffectTests
     public EffectTests(HostFixture host)
     {
         _host = host; _host.EnsureRound();
-        // Some tests leave the round; the plug-in's connect notice is shown first (it needs the round's HUD).
-        _host.Pump(() => _host.Log.Contains("HUD: ZenraNo connected"), 5);
         _mark = _host.Log.Length;
     }
 

@@ -32,7 +32,8 @@ public sealed class HostFixture : IDisposable
         Host.StartRound();
         Companion = new Link();
         Companion.Start();
-        Pump(() => Companion.IsReady, 30);
+        // Ready once the plug-in has shown its connect notice on the round's HUD.
+        Pump(() => Companion.IsReady && Log.Contains("HUD: ZenraNo connected"), 30);
         Assert.True(Companion.IsReady, "the plug-in did not connect to the companion");
     }
 

@@ -15,12 +15,7 @@ namespace Tests.Plugin;
 public class TimedTests
 {
     private readonly HostFixture _host;
-    public TimedTests(HostFixture host)
-    {
-        _host = host; _host.EnsureRound();
-        // Some tests leave the round; the plug-in's connect notice is shown first (it needs the round's HUD).
-        _host.Pump(() => _host.Log.Contains("HUD: ZenraNo connected"), 5);
-    }
+    public TimedTests(HostFixture host) { _host = host; _host.EnsureRound(); }
 
     [Fact]
     public void StartRunsBeginOnceTicksAndRestoresOnExpiry()
