@@ -29,6 +29,8 @@ namespace MoonCleaners
             bool held = mapButton != null && mapButton.IsPressed();
             if (held && !_mapWasHeld && Map != null) Map.Toggle();
             _mapWasHeld = held;
+            // The closed map gets no Update of its own: the HUD keeps its figures current.
+            if (Map != null && !Map.IsOpen) Map.Fill();
         }
     }
 
@@ -181,8 +183,8 @@ namespace MoonCleaners
     }
 
     /// <summary>
-    /// The pause map. Inactive while closed; while open it fills its figures from the world each
-    /// frame (until first opened the texts are empty and the figures 0).
+    /// The pause map. Inactive while closed; it fills its figures from the world each frame (while
+    /// closed the HUD does it, so right after a scene load the texts are empty and the figures 0).
     /// </summary>
     public class MoonMapScreen : MonoBehaviour
     {
@@ -217,7 +219,7 @@ namespace MoonCleaners
             Fill();
         }
 
-        private void Fill()
+        internal void Fill()
         {
             if (World == null || World.Regions == null) return;
             statClean = World.CompletedRegionCount;
