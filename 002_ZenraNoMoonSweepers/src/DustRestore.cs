@@ -107,9 +107,11 @@ internal static class DustRestore
     /// Raises every cleaned cell of the disc (diameter <paramref name="width"/> m around the world
     /// point <paramref name="centre"/>) back to full dust. <paramref name="region"/> >= 0 writes
     /// only cells of that region; -1 writes cells of any region that is not complete. True when at
-    /// least one cell was raised and the game's remaining dust rose; <paramref name="raised"/> is
-    /// the number of cells raised either way. On false, <paramref name="why"/> holds "no cleaning
-    /// mask" when the ground was never cleaned and "nothing to restore" when no cell changed.
+    /// least one cell was raised (DiscMath.WriteVerdict); <paramref name="raised"/> is the number
+    /// of cells raised. The proof, the game's remaining dust rising (DiscMath.Confirm), ends
+    /// <paramref name="why"/> and is logged when it fails. On false, <paramref name="why"/> holds
+    /// "no cleaning mask" when the ground was never cleaned and "nothing to restore" when no cell
+    /// changed.
     /// </summary>
     internal static bool Fill(MoonWorld world, Vector3 centre, float width, int region, out int raised, out string why)
     {
@@ -201,7 +203,8 @@ internal static class DustRestore
             ScheduleRecount(d, centre);
 
             why = verdict + " (" + d.PagesWritten + " page(s), sector(s) " + Ids(d.Written) + ") [" + where + "]; " + proof;
-            return confirmed;
+            if (!confirmed) Plugin.Logger?.LogWarning("dust restore: " + why);
+            return true;
         }
         catch (Exception e)
         {
