@@ -24,29 +24,6 @@ public class DustTests
     private static int Here => World.Regions.Find((Camera.main.transform.position - World.transform.position).normalized);
     private static double Remaining() => Enumerable.Range(0, 24).Sum(r => (double)World.RegionRemainingDust(r));
 
-    /// <summary>Sends a command once its cooldown has run out; the reply comes when the job reports.</summary>
-    private Task<string?> Begin(string action, params (string Name, object? Value)[] ps)
-    {
-        var args = ps.ToDictionary(p => p.Name, p => p.Value);
-        while (true)
-        {
-            var reply = _host.Companion.CommandAsync(action, args, TimeSpan.FromSeconds(60));
-            _host.Pump(() => reply.IsCompleted, 0.2);
-            var wait = reply.IsCompleted ? Regex.Match(reply.Result ?? "", @"cooling down \((\d+) ms left\)") : Match.Empty;
-            if (!wait.Success) return reply;
-            _host.Frames(int.Parse(wait.Groups[1].Value) / 1000.0 + 0.05);
-        }
-    }
-
-    private JsonElement End(Task<string?> reply)
-    {
-        _host.Pump(() => reply.IsCompleted, 60);
-        Assert.True(reply.IsCompleted && reply.Result != null, "no answer");
-        return JsonDocument.Parse(reply.Result!).RootElement.Clone();
-    }
-
-    private JsonElement Run(string action, params (string Name, object? Value)[] ps) => End(Begin(action, ps));
-
     private static double Field(string text, string name)
         => double.Parse(Regex.Match(text, name + @"=(-?[\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
 
@@ -64,16 +41,16 @@ public class DustTests
     [Fact]
     public void DiagDustSumsTheGamesDustAndShowsACleanedPatch()
     {
-        var before = Run("diag.dust");
+        var before = _host.Send("diag.dust");
         Assert.True(before.Ok(), before.Text());
         Assert.Contains("dust regions=24 evaluated=24 unknown=0", before.Text());
         Assert.Equal(Remaining(), Field(before.Text(), "sumRem"), 1);
 
-        var patch = Run("dust.clean_patch", ("width", 2));
+        var patch = _host.Send("dust.clean_patch", ("width", 2));
         Assert.True(patch.Ok(), patch.Text());
         Assert.True(patch.GetProperty("changed").GetInt32() > 0, patch.Text());
 
-        var after = Run("diag.dust");
+        var after = _host.Send("diag.dust");
         Assert.Equal(Remaining(), Field(after.Text(), "sumRem"), 1);
         Assert.True(Field(after.Text(), "cleaned") > Field(before.Text(), "cleaned"), after.Text());
         Assert.True(Field(after.Text(), "moonPct") > Field(before.Text(), "moonPct"), after.Text());
@@ -84,7 +61,7 @@ public class DustTests
     {
         _host.EnsureMenu();
         _host.EnsureRound();
-        var r = Run("dust.clean_patch", ("probe", true), ("width", 1.5));
+        var r = _host.Send("dust.clean_patch", ("probe", true), ("width", 1.5));
         Assert.True(r.Ok(), r.Text());
         var fp = Regex.Match(r.Text(), @"\| fp2 unique=(\d+) .* reported=(\d+) cover=OK$");
         Assert.True(fp.Success, r.Text());
@@ -97,9 +74,9 @@ public class DustTests
     [Fact]
     public void CleanAreaRunsToDoneAndThePolicyRefusesASideBelow12()
     {
-        var small = Run("dust.clean_area", ("side", 5));
+        var small = _host.Send("dust.clean_area", ("side", 5));
         Assert.Equal("bad_params", small.Code());
-        var r = Run("dust.clean_area", ("side", 12));
+        var r = _host.Send("dust.clean_area", ("side", 12));
         Assert.True(r.Ok(), r.Text());
         Assert.StartsWith("area 12 m DONE: strokes 1/1 changedCells=", r.Text());
     }
@@ -107,10 +84,10 @@ public class DustTests
     [Fact]
     public void AddDustWritesThePlannedDiscsAndTheGameCountsThem()
     {
-        Assert.True(Run("dust.clean_patch", ("units", 3), ("width", 12)).Ok());
+        Assert.True(_host.Send("dust.clean_patch", ("units", 3), ("width", 12)).Ok());
         _host.Frames(0.1);
         double before = Remaining();
-        var r = Run("exp.adddust", ("units", 3), ("width", 20));
+        var r = _host.Send("exp.adddust", ("units", 3), ("width", 20));
         Assert.True(r.Ok(), r.Text());
         Assert.StartsWith("3 gift unit(s) -> 3/3 dust disc(s) of up to 20 m written (", r.Text());
         Assert.True(r.GetProperty("changed").GetInt32() > 0, r.Text());
@@ -124,7 +101,7 @@ public class DustTests
     {
         OpenSectorHere();
         int here = Here, seen = _host.Companion.LinesOfType("prog").Count;
-        var r = Run("sector.clean", ("count", 1));
+        var r = _host.Send("sector.clean", ("count", 1));
         Assert.True(r.Ok(), r.Text());
         Assert.StartsWith("sector " + here + " COMPLETE by the game's own check: strokes=", r.Text());
         Assert.True(World.IsRegionComplete(here));
@@ -132,10 +109,10 @@ public class DustTests
         _host.Pump(() => Progs(seen).Any(p => p.GetProperty("completed").GetInt32() == World.CompletedRegionCount), 3);
         Assert.Equal(World.CompletedRegionCount, Progs(seen).Last().GetProperty("completed").GetInt32());
 
-        var again = Run("sector.clean", ("count", 1));
+        var again = _host.Send("sector.clean", ("count", 1));
         Assert.False(again.Ok());
         Assert.Equal("sector " + here + " is already complete (nothing to do)", again.Text());
-        var fill = Run("sector.fill");
+        var fill = _host.Send("sector.fill");
         Assert.False(fill.Ok());
         Assert.StartsWith("REFUSED: sector " + here + " is COMPLETE; a completed sector cannot be refilled", fill.Text());
     }
@@ -144,17 +121,17 @@ public class DustTests
     public void SectorCleanQueueAnswersOnceWithTheTotalsAndStatusAndCancelAct()
     {
         int started = Regex.Matches(_host.Log, @"sector\.clean \(2/3\)").Count;
-        var job = Begin("sector.clean", ("count", 3));
-        var status = Run("sector.status");
+        var job = _host.Begin("sector.clean", ("count", 3));
+        var status = _host.Send("sector.status");
         Assert.Matches(@"^sector \d+ pass 1 stroke \d+/\d+ strokes=\d+/160 remaining=", status.Text());
         // The second sector of the queue is cancelled; the one result carries the totals.
         _host.Pump(() => Regex.Matches(_host.Log, @"sector\.clean \(2/3\)").Count > started, 10);
-        var cancel = Run("sector.cancel");
+        var cancel = _host.Send("sector.cancel");
         Assert.StartsWith("cancel requested for sector ", cancel.Text());
-        var r = End(job);
+        var r = _host.End(job);
         Assert.True(r.Ok(), r.Text());   // one sector was completed
         Assert.Matches(@"^1 of 3 sector\(s\) complete by the game's own check: strokes=\d+ changedCells=\d+ \[\d+:ok, \d+:CANCELLED\]; stopped early", r.Text());
-        Assert.Equal("no sector job is running", Run("sector.status").Text());
+        Assert.Equal("no sector job is running", _host.Send("sector.status").Text());
     }
 
     [Fact]
@@ -162,10 +139,10 @@ public class DustTests
     {
         OpenSectorHere();
         int here = Here;
-        Assert.True(Run("dust.clean_patch", ("width", 12)).Ok());
+        Assert.True(_host.Send("dust.clean_patch", ("width", 12)).Ok());
         _host.Frames(0.1);
         double before = World.RegionRemainingDust(here);
-        var r = Run("sector.fill");
+        var r = _host.Send("sector.fill");
         Assert.True(r.Ok(), r.Text());
         var m = Regex.Match(r.Text(), @"^sector (\d+) refill DONE: discs (\d+)/\2, filled [1-9]\d*, .* raised cells ([1-9]\d*); remaining ([\d.]+) -> ([\d.]+)");
         Assert.True(m.Success, r.Text());
@@ -180,11 +157,11 @@ public class DustTests
     public void SectorCancelStopsTheRunningJob(string action, string cancelText, string resultText)
     {
         OpenSectorHere();
-        var job = Begin(action);
-        var cancel = Run("sector.cancel");
+        var job = _host.Begin(action);
+        var cancel = _host.Send("sector.cancel");
         Assert.True(cancel.Ok(), cancel.Text());
         Assert.StartsWith(cancelText, cancel.Text());
-        var r = End(job);
+        var r = _host.End(job);
         Assert.False(r.Ok());
         Assert.Contains(resultText, r.Text());
     }
@@ -202,7 +179,7 @@ public class DustTests
 
         _host.EnsureRound();
         seen = _host.Companion.LinesOfType("prog").Count;
-        Assert.True(Run("dust.clean_patch", ("width", 3)).Ok());
+        Assert.True(_host.Send("dust.clean_patch", ("width", 3)).Ok());
         bool Current()
         {
             var p = Progs(seen).LastOrDefault();
@@ -232,10 +209,10 @@ public class DustTests
         MoonCrew.Join("crew-7");
         try
         {
-            Assert.Equal("a co-op crew is joined; the local-only clean would desync the crew", Run("dust.clean_patch").Text());
-            Assert.Equal("a co-op crew is joined; the local-only clean would desync the crew", Run("dust.clean_patch", ("probe", true)).Text());
-            Assert.Equal("REFUSED: a co-op crew is joined; the local-only clean would desync the crew", Run("exp.adddust").Text());
-            Assert.Equal("a co-op crew is joined; the local-only change would desync the crew", Run("sector.fill").Text());
+            Assert.Equal("a co-op crew is joined; the local-only clean would desync the crew", _host.Send("dust.clean_patch").Text());
+            Assert.Equal("a co-op crew is joined; the local-only clean would desync the crew", _host.Send("dust.clean_patch", ("probe", true)).Text());
+            Assert.Equal("REFUSED: a co-op crew is joined; the local-only clean would desync the crew", _host.Send("exp.adddust").Text());
+            Assert.Equal("a co-op crew is joined; the local-only change would desync the crew", _host.Send("sector.fill").Text());
         }
         finally { MoonCrew.Leave(); }
 
@@ -243,12 +220,12 @@ public class DustTests
         _host.EnsureMenu();
         try
         {
-            Assert.Equal("not in a game round (MoonSession.InGame is false)", Run("dust.clean_patch").Text());
-            Assert.Equal("REFUSED: not in a game round (MoonSession.InGame is false)", Run("exp.adddust").Text());
-            Assert.Equal("no MoonWorld", Run("diag.dust").Text());
+            Assert.Equal("not in a game round (MoonSession.InGame is false)", _host.Send("dust.clean_patch").Text());
+            Assert.Equal("REFUSED: not in a game round (MoonSession.InGame is false)", _host.Send("exp.adddust").Text());
+            Assert.Equal("no MoonWorld", _host.Send("diag.dust").Text());
             foreach (var action in new[] { "dust.clean_area", "sector.clean" })
             {
-                var r = Run(action);
+                var r = _host.Send(action);
                 Assert.False(r.Ok());
                 Assert.Equal("not in a game round", r.Text());
             }

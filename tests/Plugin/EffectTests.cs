@@ -24,20 +24,9 @@ public class EffectTests
         _mark = _host.Log.Length;
     }
 
-    /// <summary>Sends a command, waiting out a cooldown or the global limit.</summary>
-    private JsonElement Send(string action, params (string, object?)[] p)
-    {
-        for (int i = 0; ; i++)
-        {
-            var r = _host.Command(action, p);
-            if (r.Type() != "error" || r.Code() != "rate_limited" || i == 30) return r;
-            _host.Frames(0.1);
-        }
-    }
-
     private string Ok(string action, params (string, object?)[] p)
     {
-        var r = Send(action, p);
+        var r = _host.Send(action, p);
         Assert.True(r.Ok(), action + ": " + r.Text());
         return r.Text();
     }
@@ -59,7 +48,7 @@ public class EffectTests
         var s = w.world.settings;
         var lamp = UnityEngine.Object.FindFirstObjectByType<MoonHelmetLamp>();
         w.Knock(); // knocked over by the game
-        Assert.Equal("REFUSED: the player is already knocked over", Send("pl.freeze").Text());
+        Assert.Equal("REFUSED: the player is already knocked over", _host.Send("pl.freeze").Text());
         w.Recover();
 
         Assert.Contains("EquipmentSpeedMultiplier 1 -> 2 (confirmed)", Ok("pl.speed", ("factor", 2)));
@@ -93,7 +82,7 @@ public class EffectTests
 
         // A suit without a jetpack gets none (a fresh round brings the suit back).
         UnityEngine.Object.Destroy(w.GetComponent<MoonPrototypeEquipment>());
-        Assert.Equal("REFUSED: the suit has no jetpack boosts (buy the jetpack first)", Send("pl.jetpack_inf").Text());
+        Assert.Equal("REFUSED: the suit has no jetpack boosts (buy the jetpack first)", _host.Send("pl.jetpack_inf").Text());
         _host.EnsureMenu();
         _host.EnsureRound();
     }
@@ -104,7 +93,7 @@ public class EffectTests
         var cam = Camera.main;
         Assert.Contains("field of view 60 -> 90", Ok("cam.zoom", ("factor", 1.5)));
         Assert.Contains("Time.timeScale 0.5", Ok("time.scale", ("factor", 0.5)));
-        Assert.Equal("REFUSED: the game's time scale is 0.5 (paused or already changed)", Send("time.scale").Text());
+        Assert.Equal("REFUSED: the game's time scale is 0.5 (paused or already changed)", _host.Send("time.scale").Text());
         _host.Frames(0.1);
         Assert.Equal((90f, 0.5f), (cam.fieldOfView, Time.timeScale));
         StopAll("cam.zoom", "time.scale");
@@ -191,7 +180,7 @@ public class EffectTests
         Ok("scr.disco");
         Assert.Equal(1, UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Length);
         Assert.Equal("REFUSED: could not build the effect: InvalidOperationException: Component already exists in the volume",
-            Send("world.night").Text());
+            _host.Send("world.night").Text());
         StopAll("scr.tunnel", "scr.disco");
         Assert.Null(UnityEngine.Object.FindFirstObjectByType<Volume>());
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Companion;
@@ -53,16 +54,42 @@ public sealed class HostFixture : IDisposable
 
     public void Frames(double seconds) => Pump(() => false, seconds);
 
-    /// <summary>Sends one command through the companion and runs frames until its result or error line is in.</summary>
-    public JsonElement Command(string action, params (string Name, object? Value)[] parameters)
+    private static Dictionary<string, object?> Args((string Name, object? Value)[] parameters)
     {
         var args = new Dictionary<string, object?>();
         foreach (var (name, value) in parameters) args[name] = value;
-        Task<string?> reply = Companion.CommandAsync(action, args, TimeSpan.FromSeconds(60));
+        return args;
+    }
+
+    /// <summary>Sends one command through the companion and runs frames until its result or error line is in.</summary>
+    public JsonElement Command(string action, params (string Name, object? Value)[] parameters)
+        => End(Companion.CommandAsync(action, Args(parameters), TimeSpan.FromSeconds(60)));
+
+    /// <summary>
+    /// Sends a command once its cooldown or the global limit lets it through (the host is shared, so another test
+    /// may have used the action last); the task ends with the reply line.
+    /// </summary>
+    public Task<string?> Begin(string action, params (string Name, object? Value)[] parameters)
+    {
+        while (true)
+        {
+            var reply = Companion.CommandAsync(action, Args(parameters), TimeSpan.FromSeconds(60));
+            Pump(() => reply.IsCompleted, 0.2);
+            if (!reply.IsCompleted || reply.Result == null || !reply.Result.Contains("\"code\":\"rate_limited\"")) return reply;
+            var left = Regex.Match(reply.Result, @"\((\d+) ms left\)");
+            Frames(left.Success ? int.Parse(left.Groups[1].Value) / 1000.0 + 0.05 : 0.1);
+        }
+    }
+
+    /// <summary>Runs frames until the reply is in.</summary>
+    public JsonElement End(Task<string?> reply)
+    {
         Pump(() => reply.IsCompleted, 60);
-        Assert.True(reply.IsCompleted && reply.Result != null, action + " got no answer");
+        Assert.True(reply.IsCompleted && reply.Result != null, "no answer");
         return JsonDocument.Parse(reply.Result!).RootElement.Clone();
     }
+
+    public JsonElement Send(string action, params (string Name, object? Value)[] parameters) => End(Begin(action, parameters));
 
     /// <summary>A round is running (a fresh one after the menu).</summary>
     public void EnsureRound()

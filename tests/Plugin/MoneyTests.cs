@@ -23,47 +23,34 @@ public class MoneyTests
     // Through the game's own booking, so a test leaves the wallet as it found it.
     private static void SetWallet(decimal d) => World.ChargeBuild(Me, new Il2CppSystem.Decimal(d - Wallet));
 
-    // The host is shared: an action another test used last may still be cooling down, so it is sent again after that.
-    private JsonElement Send(string action, params (string Name, object? Value)[] p)
-    {
-        var r = _host.Command(action, p);
-        for (int i = 0; i < 3 && r.Type() == "error" && r.Code() == "rate_limited"; i++)
-        {
-            var left = Regex.Match(r.Text(), @"\((\d+) ms left\)");
-            _host.Frames((left.Success ? int.Parse(left.Groups[1].Value) : 300) / 1000.0 + 0.05);
-            r = _host.Command(action, p);
-        }
-        return r;
-    }
-
     [Fact]
     public void MoneyGoesThroughTheGamesRoutesAndReadsBack()
     {
         decimal start = Wallet;
         try
         {
-            var pay = Send("exp.pay", ("amount", 700));
+            var pay = _host.Send("exp.pay", ("amount", 700));
             Assert.True(pay.Ok(), pay.Text());
             Assert.Contains("[int-ctor, PayTrick $500.00 + $200.00 above the game's payment limit of $500.00]", pay.Text());
             Assert.EndsWith("(confirmed)", pay.Text());
-            Assert.Contains("wallet balance=" + Experiments.Money(start + 700) + " maxTrickPay=500.00 ", Send("diag.wallet").Text());
-            var legacy = Send("exp.pay", ("amount", 3.5), ("legacy", true));
+            Assert.Contains("wallet balance=" + Experiments.Money(start + 700) + " maxTrickPay=500.00 ", _host.Send("diag.wallet").Text());
+            var legacy = _host.Send("exp.pay", ("amount", 3.5), ("legacy", true));
             Assert.Contains("[bits-ctor, PayTrick $3.50]", legacy.Text());
             Assert.True(legacy.Ok(), legacy.Text());
 
-            var take = Send("exp.take", ("amount", 100));
+            var take = _host.Send("exp.take", ("amount", 100));
             Assert.True(take.Ok(), take.Text());
             Assert.Equal(start + 603.5m, Wallet);
-            var tax = Send("exp.tax", ("percent", 10));
+            var tax = _host.Send("exp.tax", ("percent", 10));
             Assert.True(tax.Ok(), tax.Text());
             Assert.Equal(start + 603.5m - Math.Floor((start + 603.5m) * 10) / 100, Wallet);
 
             decimal held = Wallet;
-            var broke = Send("exp.take", ("amount", 100000));
+            var broke = _host.Send("exp.take", ("amount", 100000));
             Assert.False(broke.GetProperty("executed").GetBoolean());
             Assert.StartsWith("REFUSED: insufficient funds", broke.Text());
             Assert.Equal(held, Wallet);
-            Assert.Equal("bad_params", Send("exp.pay", ("amount", 0)).Code());
+            Assert.Equal("bad_params", _host.Send("exp.pay", ("amount", 0)).Code());
             // The next test on the shared host finds diag.wallet off its cooldown.
             _host.Frames(0.5);
         }
@@ -78,30 +65,29 @@ public class MoneyTests
         decimal start = Wallet;
         try
         {
-            var empty = Send("veh.empty");
+            var empty = _host.Send("veh.empty");
             Assert.True(empty.Ok(), empty.Text());
-            var eject = Send("veh.eject");
+            var eject = _host.Send("veh.eject");
             Assert.False(eject.Ok());
             Assert.StartsWith("REFUSED: the player is not driving a vehicle", eject.Text());
-            Assert.Contains("diagnosis=OK: an own vehicle exists in the scene", Send("veh.info").Text());
+            Assert.Contains("diagnosis=OK: an own vehicle exists in the scene", _host.Send("veh.info").Text());
 
             // The buy's read-back (3 s) runs while the tip's (2.4 s) is awaited.
             SetWallet(Math.Max(start, 1000m));
             decimal beforeBuy = Wallet;
-            var buy = _host.Companion.CommandAsync("veh.buy");
-            var tip = Send("veh.tip");
+            var buy = _host.Begin("veh.buy");
+            var tip = _host.Send("veh.tip");
             Assert.StartsWith("angular kick applied", tip.Text());
             Assert.Contains("-> OK the vehicle is flipped over", tip.Text());
-            _host.Pump(() => buy.IsCompleted, 10);
-            var bought = JsonDocument.Parse(buy.Result!).RootElement;
+            var bought = _host.End(buy);
             Assert.True(bought.Ok(), bought.Text());
             Assert.EndsWith("-> OK now owned: 2, wallet " + Experiments.Money(beforeBuy) + " -> " + Experiments.Money(beforeBuy - 900), bought.Text());
 
-            Assert.EndsWith("-> OK upright again", Send("veh.upright").Text());
-            var recall = Send("veh.recall");
+            Assert.EndsWith("-> OK upright again", _host.Send("veh.upright").Text());
+            var recall = _host.Send("veh.recall");
             Assert.True(recall.Ok(), recall.Text());
             Assert.Contains("-> OK veh-", recall.Text());
-            var again = Send("veh.buy");
+            var again = _host.Send("veh.buy");
             Assert.Equal((false, "you already own vehicle type 0"), (again.Ok(), again.Text()));
 
             // Step into the vehicle as the player does: beside it, the interact button.
@@ -111,10 +97,10 @@ public class MoneyTests
             _host.Frames(0.05);
             walker.interact.Press(false);
             Assert.True(car.IsDriven);
-            eject = Send("veh.eject");
+            eject = _host.Send("veh.eject");
             Assert.True(eject.Ok(), eject.Text());
             Assert.False(car.IsDriven);
-            empty = Send("veh.empty");
+            empty = _host.Send("veh.empty");
             Assert.Equal((false, "REFUSED: the hopper is already empty"), (empty.Ok(), empty.Text()));
         }
         finally
@@ -132,14 +118,14 @@ public class MoneyTests
         decimal start = Wallet;
         try
         {
-            var next = Send("tool.next");
+            var next = _host.Send("tool.next");
             Assert.EndsWith("(confirmed)", next.Text());
             Assert.NotEqual(slot, belt.SelectedIndex);
             belt.SelectSlot(slot);
 
             SetWallet(1000m);
             int seen = _host.Companion.Lines.Count;
-            var up = Send("tool.upgrade", ("count", 2));
+            var up = _host.Send("tool.upgrade", ("count", 2));
             Assert.True(up.Ok(), up.Text());
             Assert.Equal(2, up.GetProperty("changed").GetInt32());
             Assert.StartsWith("bought 2 of 2 upgrade(s), wallet $1000.00 -> $" + Experiments.Money(Wallet), up.Text());
@@ -152,11 +138,11 @@ public class MoneyTests
             foreach (var node in notices.GroupBy(n => n.GetProperty("nodeId").GetString()))
                 Assert.Equal(node.Max(n => n.GetProperty("after").GetInt32()), World.UpgradeLevel(Me, node.Key));
 
-            Assert.True(Send("dust.clean_patch", ("width", 0.5)).Ok());
+            Assert.True(_host.Send("dust.clean_patch", ("width", 0.5)).Ok());
             double kg = World.InventoryKilograms(Me);
             Assert.True(kg > 0, "cleaning put no dust in the bag");
             decimal beforeSale = Wallet;
-            var sell = Send("bag.sell");
+            var sell = _host.Send("bag.sell");
             Assert.True(sell.Ok(), sell.Text());
             Assert.Equal(0f, World.InventoryKilograms(Me));
             Assert.Equal(beforeSale + Math.Round((decimal)kg * 4m, 2), Wallet);
@@ -171,7 +157,7 @@ public class MoneyTests
     [Fact]
     public void ReadsReportTheBagAndDumpTheCatalog()
     {
-        var cat = Send("diag.catalog");
+        var cat = _host.Send("diag.catalog");
         string path = Path.Combine(_host.BepInExRoot, "catalog-dump.json");
         Assert.StartsWith("catalog dump written: " + path, cat.Text());
         using var dump = JsonDocument.Parse(File.ReadAllText(path));
@@ -179,7 +165,7 @@ public class MoneyTests
         Assert.Equal(MoonUpgradeTree.Nodes.Length, roots.GetProperty("MoonUpgradeTree.Nodes").GetArrayLength());
         Assert.Equal(500, roots.GetProperty("static:MoonWorld").GetProperty("MaxTrickDollars").GetDouble());
 
-        var inv = Send("diag.inventory");
+        var inv = _host.Send("diag.inventory");
         Assert.True(inv.Ok(), inv.Text());
         Vector3 cam = Camera.main.transform.position - World.transform.position;
         Assert.StartsWith("inventory bagKg=" + ((double)World.InventoryKilograms(Me)).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " ", inv.Text());
