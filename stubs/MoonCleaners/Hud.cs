@@ -4,31 +4,19 @@ using System;
 using System.Globalization;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 namespace MoonCleaners
 {
-    /// <summary>The player's HUD: the notice line, the trick banner and the map button.</summary>
+    /// <summary>The player's HUD: the notice line, the trick banner and the (closed) map.</summary>
     public class MoonPlayerHud : MonoBehaviour
     {
-        private bool _mapWasHeld;
-
         internal MoonTrickBanner Banner;
         internal MoonMapScreen Map;
 
         public MoonHudNotice notice { get; set; }
-        public InputAction mapButton { get; set; }
-
-        private void Awake()
-        {
-            if (mapButton == null) mapButton = new InputAction();
-        }
 
         private void Update()
         {
-            bool held = mapButton != null && mapButton.IsPressed();
-            if (held && !_mapWasHeld && Map != null) Map.Toggle();
-            _mapWasHeld = held;
             // The closed map gets no Update of its own: the HUD keeps its figures current.
             if (Map != null && !Map.IsOpen) Map.Fill();
         }
@@ -37,8 +25,8 @@ namespace MoonCleaners
     /// <summary>The HUD's notice line: shows a text for some seconds.</summary>
     public class MoonHudNotice : MonoBehaviour
     {
-        public string Text { get; private set; }
-        public float Until { get; private set; }
+        internal string Text { get; private set; }
+        internal float Until { get; private set; }
 
         public bool Showing
         {
@@ -65,14 +53,9 @@ namespace MoonCleaners
 
         internal Vector3 Up;
 
-        public string Text { get; private set; }
-        public bool Positive { get; private set; }
-        public float Age { get; private set; }
-
-        public float Alpha
-        {
-            get { return Math.Max(0f, 1f - Age / Lifetime); }
-        }
+        internal string Text { get; private set; }
+        internal bool Positive { get; private set; }
+        internal float Age { get; private set; }
 
         public static MoonMoneyPopup Spawn(Vector3 position, Vector3 up, string text, bool positive)
         {
@@ -104,8 +87,8 @@ namespace MoonCleaners
         internal Vector3[] Velocities;
         internal Vector3 Down;
 
-        public int Count { get; private set; }
-        public float Age { get; private set; }
+        internal int Count { get; private set; }
+        internal float Age { get; private set; }
 
         public static void Burst(Vector3 position, Vector3 direction, int count)
         {
@@ -145,13 +128,13 @@ namespace MoonCleaners
     {
         internal const float Seconds = 3f;
 
-        public string Title { get; private set; }
-        public string Subtitle { get; private set; }
-        public Color Tint { get; private set; }
-        public bool Celebration { get; private set; }
-        public float Until { get; private set; }
+        internal string Title { get; private set; }
+        internal string Subtitle { get; private set; }
+        internal Color Tint { get; private set; }
+        internal bool Celebration { get; private set; }
+        internal float Until { get; private set; }
 
-        public bool Showing
+        internal bool Showing
         {
             get { return Title != null && Time.unscaledTime < Until; }
         }
@@ -200,13 +183,6 @@ namespace MoonCleaners
         public bool IsOpen
         {
             get { return gameObject.activeSelf; }
-        }
-
-        internal void Toggle()
-        {
-            bool open = !gameObject.activeSelf;
-            gameObject.SetActive(open);
-            if (open) Fill();
         }
 
         private void OnEnable()

@@ -46,9 +46,6 @@ namespace MoonCleaners
         public MoonWorld world { get; set; }
         public InputAction jump { get; set; }
         public InputAction moveForward { get; set; }
-        public InputAction moveBack { get; set; }
-        public InputAction moveLeft { get; set; }
-        public InputAction moveRight { get; set; }
         public InputAction interact { get; set; }
         public Vector2 movement { get; set; }
         public float EquipmentSpeedMultiplier { get; set; }
@@ -77,9 +74,6 @@ namespace MoonCleaners
             EquipmentSpeedMultiplier = 1f;
             jump = new InputAction();
             moveForward = new InputAction();
-            moveBack = new InputAction();
-            moveLeft = new InputAction();
-            moveRight = new InputAction();
             interact = new InputAction();
         }
 
@@ -181,9 +175,7 @@ namespace MoonCleaners
 
         private void ReadInput()
         {
-            float x = Axis(moveRight) - Axis(moveLeft);
-            float y = Axis(moveForward) - Axis(moveBack);
-            movement = new Vector2(x, y);
+            movement = new Vector2(0f, Axis(moveForward));
         }
 
         private void TryEnterVehicle()

@@ -389,13 +389,6 @@ namespace UnityEngine
             get { ThrowIfDestroyed(); return Children.Count; }
         }
 
-        public Transform GetChild(int index)
-        {
-            ThrowIfDestroyed();
-            if (index < 0 || index >= Children.Count) throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
-            return Children[index];
-        }
-
         /// <summary>Moves this object under <paramref name="parent"/> (null: to the root of its scene). With
         /// worldPositionStays the world position, rotation and scale are kept; otherwise the local ones.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)

@@ -14,8 +14,6 @@ namespace UnityEngine
 
     public enum ForceMode
     {
-        Force = 0,
-        Impulse = 1,
         VelocityChange = 2,
     }
 
@@ -51,15 +49,12 @@ namespace UnityEngine
     }
 
     /// <summary>A body moved by the engine each frame: position by velocity, rotation by angular velocity (rad/s,
-    /// world axes). No gravity is applied and nothing collides. Kinematic bodies are not moved and ignore forces.</summary>
+    /// world axes). No gravity is applied and nothing collides.</summary>
     public sealed class Rigidbody : Component
     {
-        // Unity's defaults: no linear drag, a little angular drag, spin capped at 7 rad/s.
+        // Unity's defaults: a little angular drag, spin capped at 7 rad/s.
         private const float AngularDrag = 0.05f;
         private const float MaxAngularVelocity = 7f;
-        private float _mass = 1f;
-        private Vector3 _pendingAcceleration;
-        private Vector3 _pendingAngularAcceleration;
 
         internal Rigidbody() { }
 
@@ -67,39 +62,17 @@ namespace UnityEngine
 
         public Vector3 angularVelocity { get; set; }
 
-        public float mass
-        {
-            get => _mass;
-            set => _mass = value > 1e-7f ? value : 1e-7f;
-        }
-
-        public bool isKinematic { get; set; }
-
-        /// <summary>VelocityChange adds to the velocity directly, Impulse adds force/mass, Force accelerates by
-        /// force/mass over the next step.</summary>
+        /// <summary>VelocityChange (the mode the callers use) adds to the velocity directly.</summary>
         public void AddForce(Vector3 force, ForceMode mode)
         {
             ThrowIfDestroyed();
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Impulse: velocity += force / _mass; break;
-                default: _pendingAcceleration += force / _mass; break;
-            }
+            velocity += force;
         }
 
-        /// <summary>As AddForce, for the angular velocity (the body's inertia is taken as its mass).</summary>
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
             ThrowIfDestroyed();
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.VelocityChange: angularVelocity = ClampSpin(angularVelocity + torque); break;
-                case ForceMode.Impulse: angularVelocity = ClampSpin(angularVelocity + torque / _mass); break;
-                default: _pendingAngularAcceleration += torque / _mass; break;
-            }
+            angularVelocity = ClampSpin(angularVelocity + torque);
         }
 
         private static Vector3 ClampSpin(Vector3 w)
@@ -110,15 +83,9 @@ namespace UnityEngine
 
         internal void Step(float dt)
         {
-            // A paused frame (timeScale 0) is no physics step: pending forces wait for the next one.
+            // A paused frame (timeScale 0) is no physics step.
             if (dt <= 0f) return;
-            Vector3 accel = _pendingAcceleration, angularAccel = _pendingAngularAcceleration;
-            _pendingAcceleration = Vector3.zero;
-            _pendingAngularAcceleration = Vector3.zero;
-            if (isKinematic) return;
-            velocity += accel * dt;
-            Vector3 w = ClampSpin(angularVelocity + angularAccel * dt);
-            w = w * Math.Max(0f, 1f - AngularDrag * dt);
+            Vector3 w = ClampSpin(angularVelocity) * Math.Max(0f, 1f - AngularDrag * dt);
             angularVelocity = w;
 
             Transform t = Owner.transform;
