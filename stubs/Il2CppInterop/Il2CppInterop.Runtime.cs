@@ -10,6 +10,8 @@ using System.Threading;
 
 // The engine stand-in reads the managed side of delegates, types and the injector's registry.
 [assembly: InternalsVisibleTo("UnityEngine")]
+// The game stand-in reads and writes its pages' bytes in the managed arrays under the wrappers.
+[assembly: InternalsVisibleTo("MoonCleaners")]
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
@@ -64,6 +66,9 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         }
 
         public int Length => _items.Length;
+
+        /// <summary>The managed array the elements live in: reading or writing it is reading or writing this array.</summary>
+        internal T[] ManagedArray => _items;
 
         public T this[int index]
         {

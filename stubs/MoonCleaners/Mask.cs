@@ -1,7 +1,6 @@
 // Stand-in for the game's cleaning mask (MoonCleaners.MoonCleanMask and its Page), the
 // cube-sphere cell layout behind it and the moon's sectors (MoonCleaners.MoonRegions).
 using System;
-using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
@@ -32,10 +31,9 @@ namespace MoonCleaners
 
             private Il2CppStructArray<byte> _data;
             private Il2CppStructArray<byte> _raw;
-            // The managed arrays inside _data/_raw (CubeSphere.Backing), or null: then every
-            // access goes through the wrapper's indexer.
-            internal byte[] DataBuf;
-            internal byte[] RawBuf;
+            // The managed arrays inside _data/_raw, read and written in place (null for a null array).
+            internal byte[] DataBuf { get { return _data == null ? null : _data.ManagedArray; } }
+            internal byte[] RawBuf { get { return _raw == null ? null : _raw.ManagedArray; } }
             // Sum of the owned raw cells (256x256), valid while rawSummed is true.
             internal long Sum;
 
@@ -59,8 +57,8 @@ namespace MoonCleaners
             /// <summary>A fresh page: two separate arrays of full dust.</summary>
             public Page(int slot)
             {
-                _data = NewFull(out DataBuf);
-                _raw = NewFull(out RawBuf);
+                _data = NewFull();
+                _raw = NewFull();
                 this.slot = slot;
                 fadeSlot = -1;
                 saveDirty = true;
@@ -74,8 +72,6 @@ namespace MoonCleaners
             {
                 _data = data;
                 _raw = raw;
-                DataBuf = CubeSphere.Backing(data);
-                RawBuf = CubeSphere.Backing(raw);
                 dataShared = true;
                 rawShared = true;
                 this.slot = slot;
@@ -87,7 +83,7 @@ namespace MoonCleaners
             public void OwnData()
             {
                 if (!dataShared) return;
-                _data = CopyOf(_data, DataBuf, out DataBuf);
+                _data = CopyOf(DataBuf);
                 dataShared = false;
             }
 
@@ -95,7 +91,7 @@ namespace MoonCleaners
             public void OwnRaw()
             {
                 if (!rawShared) return;
-                _raw = CopyOf(_raw, RawBuf, out RawBuf);
+                _raw = CopyOf(RawBuf);
                 rawShared = false;
             }
 
@@ -129,10 +125,10 @@ namespace MoonCleaners
 
             private static readonly byte[] Zero = new byte[Length];
 
-            internal int R(int i) { return RawBuf != null ? RawBuf[i] : _raw[i]; }
-            internal int D(int i) { return DataBuf != null ? DataBuf[i] : _data[i]; }
-            internal void SetR(int i, int v) { if (RawBuf != null) RawBuf[i] = (byte)v; else _raw[i] = (byte)v; }
-            internal void SetD(int i, int v) { if (DataBuf != null) DataBuf[i] = (byte)v; else _data[i] = (byte)v; }
+            internal int R(int i) { return _raw.ManagedArray[i]; }
+            internal int D(int i) { return _data.ManagedArray[i]; }
+            internal void SetR(int i, int v) { _raw.ManagedArray[i] = (byte)v; }
+            internal void SetD(int i, int v) { _data.ManagedArray[i] = (byte)v; }
 
             /// <summary>Both arrays may be written: shared ones are copied first.</summary>
             internal void MakeWritable()
@@ -142,11 +138,10 @@ namespace MoonCleaners
             }
 
             /// <summary>Points both arrays at the world's shared all-zero arrays (a clean page).</summary>
-            internal void ShareZero(Il2CppStructArray<byte> zeroData, byte[] zeroDataBuf,
-                                    Il2CppStructArray<byte> zeroRaw, byte[] zeroRawBuf)
+            internal void ShareZero(Il2CppStructArray<byte> zeroData, Il2CppStructArray<byte> zeroRaw)
             {
-                _data = zeroData; DataBuf = zeroDataBuf; dataShared = true;
-                _raw = zeroRaw; RawBuf = zeroRawBuf; rawShared = true;
+                _data = zeroData; dataShared = true;
+                _raw = zeroRaw; rawShared = true;
                 Sum = 0;
                 rawSummed = true;
             }
@@ -164,15 +159,7 @@ namespace MoonCleaners
                         for (int x = 0; x < CubeSphere.CellsPerPage; x++) s += b[row + x];
                     }
                 }
-                else if (_raw != null && _raw.Length >= Length)
-                {
-                    for (int y = 0; y < CubeSphere.CellsPerPage; y++)
-                    {
-                        int row = y * CubeSphere.Stride;
-                        for (int x = 0; x < CubeSphere.CellsPerPage; x++) s += _raw[row + x];
-                    }
-                }
-                else s = CubeSphere.FullPageSum;   // no usable array: nothing was cleaned here
+                else s = CubeSphere.FullPageSum;   // no array: nothing was cleaned here
                 Sum = s;
                 rawSummed = true;
             }
@@ -180,41 +167,29 @@ namespace MoonCleaners
             /// <summary>True when every byte of both arrays, mirrors included, is 0.</summary>
             internal bool AllZero()
             {
-                if (RawBuf != null && DataBuf != null)
-                {
-                    var zero = new ReadOnlySpan<byte>(Zero);
-                    return new ReadOnlySpan<byte>(RawBuf).SequenceEqual(zero) && new ReadOnlySpan<byte>(DataBuf).SequenceEqual(zero);
-                }
-                for (int i = 0; i < Length; i++) if (R(i) != 0) return false;
-                for (int i = 0; i < Length; i++) if (D(i) != 0) return false;
-                return true;
+                var zero = new ReadOnlySpan<byte>(Zero);
+                return new ReadOnlySpan<byte>(RawBuf).SequenceEqual(zero) && new ReadOnlySpan<byte>(DataBuf).SequenceEqual(zero);
             }
 
-            private static Il2CppStructArray<byte> NewFull(out byte[] buf)
+            private static Il2CppStructArray<byte> NewFull()
             {
                 var arr = new Il2CppStructArray<byte>(Length);
-                buf = CubeSphere.Backing(arr);
-                if (buf != null) new Span<byte>(buf).Fill(0xFF);
-                else for (int i = 0; i < Length; i++) arr[i] = 0xFF;
+                new Span<byte>(arr.ManagedArray).Fill(0xFF);
                 return arr;
             }
 
-            private static Il2CppStructArray<byte> CopyOf(Il2CppStructArray<byte> src, byte[] srcBuf, out byte[] buf)
+            // A new page-long array with the first bytes of src (none for a null src).
+            private static Il2CppStructArray<byte> CopyOf(byte[] src)
             {
                 var arr = new Il2CppStructArray<byte>(Length);
-                buf = CubeSphere.Backing(arr);
-                int n = src == null ? 0 : (int)Math.Min(src.Length, Length);
-                if (buf != null && srcBuf != null) Array.Copy(srcBuf, buf, Math.Min(srcBuf.Length, Length));
-                else for (int i = 0; i < n; i++) arr[i] = srcBuf != null ? srcBuf[i] : src[i];
+                if (src != null) Array.Copy(src, arr.ManagedArray, Math.Min(src.Length, Length));
                 return arr;
             }
 
             /// <summary>An all-zero array (the shared array of clean pages).</summary>
-            internal static Il2CppStructArray<byte> NewZero(out byte[] buf)
+            internal static Il2CppStructArray<byte> NewZero()
             {
-                var arr = new Il2CppStructArray<byte>(Length);
-                buf = CubeSphere.Backing(arr);
-                return arr;
+                return new Il2CppStructArray<byte>(Length);
             }
         }
     }
@@ -309,41 +284,6 @@ namespace MoonCleaners
         {
             new D3(0, 1, 0), new D3(0, 1, 0), new D3(0, 0, 1), new D3(0, 0, -1), new D3(0, 1, 0), new D3(0, 1, 0)
         };
-
-        private static FieldInfo _backing;
-        private static int _direct = -1;
-
-        /// <summary>
-        /// The managed array an Il2CppStructArray keeps its bytes in, when it can be reached and is
-        /// read and written in place; null otherwise (then every access goes through the indexer).
-        /// Only a speed-up: both paths see the same bytes.
-        /// </summary>
-        internal static byte[] Backing(Il2CppStructArray<byte> arr)
-        {
-            if (arr == null) return null;
-            if (_direct < 0) _direct = ProbeBacking() ? 1 : 0;
-            if (_direct == 0) return null;
-            var b = _backing.GetValue(arr) as byte[];
-            return b != null && b.Length == arr.Length ? b : null;
-        }
-
-        private static bool ProbeBacking()
-        {
-            try
-            {
-                for (Type t = typeof(Il2CppStructArray<byte>); t != null && _backing == null; t = t.BaseType)
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                        if (f.FieldType == typeof(byte[])) { _backing = f; break; }
-                if (_backing == null) return false;
-                var probe = new Il2CppStructArray<byte>(2);
-                var b = _backing.GetValue(probe) as byte[];
-                if (b == null || b.Length != 2) return false;
-                b[0] = 7;
-                probe[1] = 9;
-                return probe[0] == 7 && b[1] == 9;
-            }
-            catch (Exception) { return false; }
-        }
 
         internal static int FaceOf(double x, double y, double z)
         {

@@ -49,7 +49,6 @@ namespace MoonCleaners
         private bool _evaluatedOnce;
 
         private Il2CppStructArray<byte> _zeroData, _zeroRaw;
-        private byte[] _zeroDataBuf, _zeroRawBuf;
 
         public MoonRegions Regions { get; set; }
         public Il2CppStructArray<byte> regionStates { get; set; }
@@ -94,8 +93,8 @@ namespace MoonCleaners
             }
             Regions = new MoonRegions();
             regionStates = new Il2CppStructArray<byte>(n);
-            _zeroData = MoonCleanMask.Page.NewZero(out _zeroDataBuf);
-            _zeroRaw = MoonCleanMask.Page.NewZero(out _zeroRawBuf);
+            _zeroData = MoonCleanMask.Page.NewZero();
+            _zeroRaw = MoonCleanMask.Page.NewZero();
             InitEconomy();
         }
 
@@ -338,7 +337,7 @@ namespace MoonCleaners
             foreach (MoonCleanMask.Page page in job.Touched)
             {
                 if (page.rawSummed && page.Sum == 0 && !page.rawShared && !page.dataShared && page.AllZero())
-                    page.ShareZero(_zeroData, _zeroDataBuf, _zeroRaw, _zeroRawBuf);
+                    page.ShareZero(_zeroData, _zeroRaw);
             }
             int frame = Time.frameCount;
             for (int r = 0; r < CubeSphere.Regions; r++)
@@ -368,7 +367,7 @@ namespace MoonCleaners
             internal int Key, Px, Py;
             internal MoonCleanMask.Page Page;
             internal byte[] Rb, Db;
-            internal bool Fast, Writable;
+            internal bool Writable;
             internal int X0, Y0, X1, Y1;
             internal long Removed;
             internal int Changed;
@@ -378,7 +377,6 @@ namespace MoonCleaners
                 Chunk = chunk; Key = key; Px = px; Py = py; Page = page;
                 Rb = page != null ? page.RawBuf : null;
                 Db = page != null ? page.DataBuf : null;
-                Fast = Rb != null && Db != null;
                 Writable = false;
                 X0 = Y0 = int.MaxValue; X1 = Y1 = -1;
                 Removed = 0; Changed = 0;
@@ -538,7 +536,7 @@ namespace MoonCleaners
             int idx0 = ly * CubeSphere.Stride + lxa;
             // A page not in the mask is full dust everywhere: every cell of the run changes.
             if (cur.Page == null) MakeWritable(cur);
-            if (cur.Fast && amount >= 255)
+            if (amount >= 255)
             {
                 var rs = new ReadOnlySpan<byte>(cur.Rb, idx0, len);
                 var ds = new ReadOnlySpan<byte>(cur.Db, idx0, len);
@@ -560,16 +558,12 @@ namespace MoonCleaners
             for (int lx = lxa; lx <= lxb; lx++)
             {
                 int idx = ly * CubeSphere.Stride + lx;
-                int r, d;
-                if (cur.Page == null) { r = 255; d = 255; }
-                else if (cur.Fast) { r = cur.Rb[idx]; d = cur.Db[idx]; }
-                else { r = cur.Page.R(idx); d = cur.Page.D(idx); }
+                int r = cur.Rb[idx], d = cur.Db[idx];
                 int nr = r > amount ? r - amount : 0;
                 int nd = d > amount ? d - amount : 0;
                 if (nr == r && nd == d) continue;
                 MakeWritable(cur);
-                if (cur.Fast) { cur.Rb[idx] = (byte)nr; cur.Db[idx] = (byte)nd; }
-                else { cur.Page.SetR(idx, nr); cur.Page.SetD(idx, nd); }
+                cur.Rb[idx] = (byte)nr; cur.Db[idx] = (byte)nd;
                 cur.Removed += r - nr;
                 cur.Changed++;
                 Box(cur, lx, ly);
@@ -584,7 +578,6 @@ namespace MoonCleaners
             else cur.Page.MakeWritable();
             cur.Rb = cur.Page.RawBuf;
             cur.Db = cur.Page.DataBuf;
-            cur.Fast = cur.Rb != null && cur.Db != null;
             cur.Writable = true;
         }
 
