@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using BepInEx;
 using MoonCleaners;
@@ -33,7 +34,8 @@ public static class Host
         if (!args.Contains("--menu")) StartRound();
         bool stop = false;
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
-        // About 60 frames a second until Ctrl+C.
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop = true; });
+        // About 60 frames a second until Ctrl+C (or a termination signal).
         while (!stop)
         {
             Frame();
