@@ -10,6 +10,7 @@ using MoonCleaners;
 using UnityEngine;
 using Xunit;
 using ZenraNo.MoonSweepers;
+using static Tests.Plugin.Round;
 
 namespace Tests.Plugin;
 
@@ -20,7 +21,6 @@ public class DustTests
     private readonly HostFixture _host;
     public DustTests(HostFixture host) { _host = host; _host.EnsureRound(); }
 
-    private static MoonWorld World => UnityEngine.Object.FindFirstObjectByType<MoonWorld>();
     private static int Here => World.Regions.Find((Camera.main.transform.position - World.transform.position).normalized);
     private static double Remaining() => Enumerable.Range(0, 24).Sum(r => (double)World.RegionRemainingDust(r));
 

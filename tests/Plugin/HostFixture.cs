@@ -9,6 +9,7 @@ using Companion;
 using MoonCleaners;
 using UnityEngine.SceneManagement;
 using Xunit;
+using ZenraNo.MoonSweepers;
 
 namespace Tests.Plugin;
 
@@ -73,11 +74,26 @@ public sealed class HostFixture : IDisposable
     {
         while (true)
         {
-            var reply = Companion.CommandAsync(action, Args(parameters), TimeSpan.FromSeconds(60));
-            Pump(() => reply.IsCompleted, 0.2);
+            int mark;
+            lock (_console) mark = _log.GetStringBuilder().Length;
+            var send = Companion.SendAsync(action, Args(parameters));
+            Pump(() => send.IsCompleted, 30);
+            var reply = Companion.WaitForReplyAsync(send.Result, TimeSpan.FromSeconds(60));
+            // A refusal answers at once; an accepted command is run by the plug-in, which logs "command <id> ".
+            string ran = "command " + send.Result + " ";
+            Pump(() => reply.IsCompleted || LogSince(mark).Contains(ran), 30);
             if (!reply.IsCompleted || reply.Result == null || !reply.Result.Contains("\"code\":\"rate_limited\"")) return reply;
             var left = Regex.Match(reply.Result, @"\((\d+) ms left\)");
             Frames(left.Success ? int.Parse(left.Groups[1].Value) / 1000.0 + 0.05 : 0.1);
+        }
+    }
+
+    private string LogSince(int mark)
+    {
+        lock (_console)
+        {
+            var sb = _log.GetStringBuilder();
+            return sb.ToString(mark, sb.Length - mark);
         }
     }
 
@@ -121,4 +137,14 @@ public static class Reply
     public static bool Ok(this JsonElement e) => e.Type() == "result" && e.GetProperty("ok").GetBoolean();
     public static string Text(this JsonElement e) => e.GetProperty("message").GetString()!;
     public static string Code(this JsonElement e) => e.GetProperty("code").GetString()!;
+}
+
+/// <summary>The round's state that the tests read back, and the wallet they put back.</summary>
+public static class Round
+{
+    public static MoonWorld World => UnityEngine.Object.FindFirstObjectByType<MoonWorld>();
+    public static string Me => MoonCrew.LocalPlayerId;
+    public static decimal Wallet => Experiments.ToDecimal(World.WalletDollars(Me));
+    // Through the game's own booking, so a test leaves the wallet as it found it.
+    public static void SetWallet(decimal d) => World.ChargeBuild(Me, new Il2CppSystem.Decimal(d - Wallet));
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using MoonCleaners;
 using Xunit;
 using ZenraNo.MoonSweepers;
+using static Tests.Plugin.Round;
 
 namespace Tests.Plugin;
 
@@ -10,11 +11,6 @@ namespace Tests.Plugin;
 public class MoneyRuleTests
 {
     public MoneyRuleTests(HostFixture host) { host.EnsureRound(); }
-
-    private static MoonWorld World => UnityEngine.Object.FindFirstObjectByType<MoonWorld>();
-    private static string Me => MoonCrew.LocalPlayerId;
-    private static decimal Wallet => Experiments.ToDecimal(World.WalletDollars(Me));
-    private static void SetWallet(decimal d) => World.ChargeBuild(Me, new Il2CppSystem.Decimal(d - Wallet));
 
     [Fact]
     public void TheSearchFindsTheLargestTrickPaymentTheGameAccepts()

@@ -7,6 +7,7 @@ using MoonCleaners;
 using UnityEngine;
 using Xunit;
 using ZenraNo.MoonSweepers;
+using static Tests.Plugin.Round;
 
 namespace Tests.Plugin;
 
@@ -16,12 +17,6 @@ public class MoneyTests
 {
     private readonly HostFixture _host;
     public MoneyTests(HostFixture host) { _host = host; _host.EnsureRound(); }
-
-    private static MoonWorld World => UnityEngine.Object.FindFirstObjectByType<MoonWorld>();
-    private static string Me => MoonCrew.LocalPlayerId;
-    private static decimal Wallet => Experiments.ToDecimal(World.WalletDollars(Me));
-    // Through the game's own booking, so a test leaves the wallet as it found it.
-    private static void SetWallet(decimal d) => World.ChargeBuild(Me, new Il2CppSystem.Decimal(d - Wallet));
 
     [Fact]
     public void MoneyGoesThroughTheGamesRoutesAndReadsBack()
