@@ -333,6 +333,8 @@ namespace ZenraNo.MoonSweepers
         private static int _volUsers;
         private static bool _origPost;
         private static UnityEngine.Rendering.Universal.UniversalAdditionalCameraData _camData;
+        // The list the running build records its added component types in (null outside a build).
+        private static System.Collections.Generic.List<Il2CppSystem.Type> _adding;
 
         private static string AcquireVolume()
         {
@@ -388,20 +390,24 @@ namespace ZenraNo.MoonSweepers
             // Real time ignores timeScale, so the animation keeps running when the game is paused
             // or slowed.
             float start = UnityEngine.Time.realtimeSinceStartup;
+            // The components this effect's build adds: the shared profile gives back just these.
+            var mine = new System.Collections.Generic.List<Il2CppSystem.Type>();
             return Timed.Start(key, label, seconds,
                 () =>
                 {
                     var e = AcquireVolume();
                     if (e != null) return e;
+                    _adding = mine;
                     try { build(_profile, 0f); }
-                    catch (System.Exception ex) { ReleaseVolume(); return "could not build the effect: " + ex.GetType().Name + ": " + ex.Message; }
+                    catch (System.Exception ex) { foreach (var t in mine) _profile.Remove(t); ReleaseVolume(); return "could not build the effect: " + ex.GetType().Name + ": " + ex.Message; }
+                    finally { _adding = null; }
                     return null;
                 },
                 animate == null ? (System.Action)null : () =>
                 {
                     if (_profile != null) animate(_profile, UnityEngine.Time.realtimeSinceStartup - start);
                 },
-                () => { extraRestore?.Invoke(); ReleaseVolume(); },
+                () => { extraRestore?.Invoke(); foreach (var t in mine) _profile.Remove(t); ReleaseVolume(); },
                 out text,
                 () => "post-processing on camera " + (_camData != null && _camData.renderPostProcessing)
                         + " volumes " + _volUsers,
@@ -412,7 +418,9 @@ namespace ZenraNo.MoonSweepers
         {
             // The profile is an Il2Cpp object, so it needs the runtime type, and the result is
             // cast back to the managed wrapper.
-            return p.Add(Il2CppInterop.Runtime.Il2CppType.Of<T>(), true).Cast<T>();
+            var c = p.Add(Il2CppInterop.Runtime.Il2CppType.Of<T>(), true).Cast<T>();
+            _adding?.Add(Il2CppInterop.Runtime.Il2CppType.Of<T>());
+            return c;
         }
         internal static bool Night(float seconds, out string text)
         {

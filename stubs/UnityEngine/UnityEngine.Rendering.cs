@@ -74,6 +74,13 @@ namespace UnityEngine.Rendering
             return component;
         }
 
+        /// <summary>Takes the component of the type out of the profile; a type it does not hold is ignored.</summary>
+        public void Remove(Il2CppSystem.Type type)
+        {
+            ThrowIfDestroyed();
+            _components.RemoveAll(c => c.GetType() == type.Underlying);
+        }
+
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
             ThrowIfDestroyed();

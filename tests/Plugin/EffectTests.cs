@@ -176,12 +176,16 @@ public class EffectTests
         Assert.NotEqual(at, robot.transform.position);
 
         // Screen effects share one volume; one that adds a component already there is refused, as URP throws.
-        Ok("scr.tunnel");
+        Ok("scr.tunnel", ("duration", 3));
         Ok("scr.disco");
         Assert.Equal(1, UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Length);
         Assert.Equal("REFUSED: could not build the effect: InvalidOperationException: Component already exists in the volume",
             _host.Send("world.night").Text());
-        StopAll("scr.tunnel", "scr.disco");
+        // The tunnel ends first: its vignette leaves the shared profile, the disco's colours stay.
+        var shared = UnityEngine.Object.FindFirstObjectByType<Volume>().sharedProfile;
+        _host.Pump(() => _host.Log.Substring(_mark).Contains("timed scr.tunnel: RESTORED"), 5);
+        Assert.True(!shared.TryGet(out Vignette _) && shared.TryGet(out ColorAdjustments _));
+        StopAll("scr.disco");
         Assert.Null(UnityEngine.Object.FindFirstObjectByType<Volume>());
     }
 
