@@ -35,9 +35,9 @@ namespace ZenraNo.MoonSweepers;
                 sb.Append("\",\n\"plugin\":\"").Append("0.0.64");
                 sb.Append("\",\n\"unit\":\"dollars\",\n\"roots\":{\n");
                 bool first = true;
-                // A getter that throws becomes an error object for that root only, and the other
-                // roots are still written. Each root gets its own seen set, so an object met under
-                // two roots is expanded in both.
+                // A getter, or a value being written, that throws becomes an error object for that
+                // root only, and the other roots are still written. Each root gets its own seen set,
+                // so an object met under two roots is expanded in both.
                 void Root(string name, Func<object> get)
                 {
                     object v = null;
@@ -48,7 +48,13 @@ namespace ZenraNo.MoonSweepers;
                     first = false;
                     sb.Append(Q(name)).Append(':');
                     if (err != null) sb.Append("{\"error\":").Append(Q(err)).Append('}');
-                    else Write(sb, v, 0, new HashSet<IntPtr>());
+                    else
+                    {
+                        // A failed write is cut back to the root's start and becomes its error object.
+                        int at = sb.Length;
+                        try { Write(sb, v, 0, new HashSet<IntPtr>()); }
+                        catch (Exception e) { sb.Length = at; sb.Append("{\"error\":").Append(Q(e.GetType().Name + ": " + e.Message)).Append('}'); }
+                    }
                     counts.Add(name + "=" + Count(v));
                 }
 
@@ -203,7 +209,7 @@ namespace ZenraNo.MoonSweepers;
             if (t.IsEnum) { sb.Append(Q(v.ToString())); return; }
             if (t.IsPrimitive)
             {
-                sb.Append(v is float f ? Num(f) : v is double db ? Num(db)
+                sb.Append(v is float f ? Num(f) : v is double db ? Num(db) : v is char ch ? Q(ch.ToString())
                     : Convert.ToString(v, CultureInfo.InvariantCulture));
                 return;
             }
@@ -256,7 +262,12 @@ namespace ZenraNo.MoonSweepers;
                             if (++c > 5000) break;
                         }
                     }
-                    catch (Exception ex) { sb.Append("\"error: ").Append(ex.GetType().Name).Append('"'); }
+                    catch (Exception ex)
+                    {
+                        // The error entry needs a separator unless the list is empty or the failed item left one.
+                        if (sb[sb.Length - 1] != '[' && sb[sb.Length - 1] != ',') sb.Append(',');
+                        sb.Append("\"error: ").Append(ex.GetType().Name).Append('"');
+                    }
                     sb.Append(']');
                     return;
                 }
