@@ -24,11 +24,13 @@ internal static class Sector
 {
     private const int MaxStrokes = 160;
     /// <summary>
-    /// The limit covers all passes of one sector, with the spacing and waits included. At best, a
+    /// The limit covers all passes of one sector, with the spacing and waits included. A
     /// four-corner sector makes 9 + 25 + 41 = 75 strokes at 0.12 s each (about 9 s) plus three 6 s
-    /// waits (18 s), which is just under 28 s.
+    /// waits (18 s), about 27 s; the most the stroke cap lets three passes take is 147 strokes
+    /// (eight corners), about 18 s of strokes plus the waits, and frame steps stretch each gap a
+    /// little, so the limit is 40 s.
     /// </summary>
-    private const float MaxSeconds = 28f;
+    private const float MaxSeconds = 40f;
     private const float StrokeGap = 0.12f;   // real seconds between stroke calls
     private const float WaitForGame = 6f;    // real seconds after a pass before re-reading
 
@@ -95,7 +97,7 @@ internal static class Sector
         if (circumM < 3f || circumM > 60f) { why = "sector " + id + ": the corner geometry looks wrong (circumradius " + circumM.ToString("F1", CultureInfo.InvariantCulture) + " m); refused"; return null; }
 
         Job j = new Job { CmdId = cmdId, T0 = t0, World = world, Region = id, Centre = centre, Radius = radius, Corner = c, Mid = m0 };
-        // Each sector, queued ones included, gets its own 28 s from the moment it is prepared.
+        // Each sector, queued ones included, gets its own 40 s from the moment it is prepared.
         j.Deadline = Time.realtimeSinceStartup + MaxSeconds;
         j.StartRemaining = world.RegionRemainingDust(id);
         BuildPass(j, 1);
