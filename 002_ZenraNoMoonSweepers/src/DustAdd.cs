@@ -114,7 +114,6 @@ internal static class DustAdd
         };
         // The spiral spacing never drops below 0.5 m. For a 10 m widest disc it is 8.5 m.
         job.Spacing = Math.Max(0.5f, job.Widths[0] * SpiralSpacing);
-        job.Deadline = Time.realtimeSinceStartup + JobSeconds;
         _jobs.Add(job);
     }
 
@@ -122,6 +121,8 @@ internal static class DustAdd
     {
         if (_jobs.Count == 0) return;
         _client = client;
+        // A job's time runs from its first step, not while it waits behind the ones before it.
+        if (_jobs[0].Deadline == 0f) _jobs[0].Deadline = Time.realtimeSinceStartup + JobSeconds;
         if (Step(_jobs[0])) _jobs.RemoveAt(0);
     }
 

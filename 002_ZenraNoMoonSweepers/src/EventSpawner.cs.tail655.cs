@@ -83,6 +83,7 @@ namespace ZenraNo.MoonSweepers {
                 catch (Exception e) {
                     if (Plugin.Logger != null) Plugin.Logger.LogWarning("timed " + f.Key + ": late tick failed, effect ended: " + e.GetType().Name + ": " + e.Message);
                     _list.RemoveAt(i);
+                    Dirty = true;
                     try { f.Restore?.Invoke(); } catch { }
                 }
             }

@@ -188,7 +188,9 @@ namespace ZenraNo.MoonSweepers
                             // all chunks, not per chunk.
                             if (cap.PagesPlanned >= MaxPagesTotal)
                             {
-                                cap.Notes.Add("page limit " + MaxPagesTotal + " reached: plan truncated");
+                                // Later rows and chunks stop here too; the note is made once.
+                                string full = "page limit " + MaxPagesTotal + " reached: plan truncated";
+                                if (!cap.Notes.Contains(full)) cap.Notes.Add(full);
                                 break;
                             }
                             // Page keys use the same layout as mask.pages: y*64+x. For example,
@@ -408,10 +410,10 @@ namespace ZenraNo.MoonSweepers
                     else if (ac == null) { T.Removed++; removed++; L(tag + ": REMOVED during the stroke (present before, absent after; after assumed 255/255). flags before: " + bc.Flags); }
                     else { T.Both++; }
 
-                    byte[] bRaw = (bc != null ? bc.Raw : null) ?? Full;
-                    byte[] bData = (bc != null ? bc.Data : null) ?? Full;
-                    byte[] aRaw = (ac != null ? ac.Raw : null) ?? Full;
-                    byte[] aData = (ac != null ? ac.Data : null) ?? Full;
+                    byte[] bRaw = bc != null ? bc.Raw : Full;
+                    byte[] bData = bc != null ? bc.Data : Full;
+                    byte[] aRaw = ac != null ? ac.Raw : Full;
+                    byte[] aData = ac != null ? ac.Data : Full;
                     if (bRaw == null || bData == null || aRaw == null || aData == null)
                     {
                         L(tag + ": an array could not be copied; page skipped");

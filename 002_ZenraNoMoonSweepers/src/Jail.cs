@@ -115,8 +115,10 @@ namespace ZenraNo.MoonSweepers
             int clamps = 0;
             string shader = null;
             int walls = 0;
+            Material[] materials = null;
             // Runs when the timer starts. It returns null on success or a reason, and builds
-            // everything under one root so revert can remove it with a single Destroy.
+            // everything under one root so revert can remove it with a single Destroy, and keeps
+            // the materials, which revert destroys on their own.
             Func<string> apply = () =>
             {
                 Material red = MakeMaterial(new Color(0.95f, 0.08f, 0.08f, 0.38f), out shader);
@@ -124,6 +126,7 @@ namespace ZenraNo.MoonSweepers
                 Material tapeWhite = MakeMaterial(new Color(0.96f, 0.96f, 0.96f, 1.0f), out _);
                 Material floor = MakeMaterial(new Color(0.62f, 0.64f, 0.66f, 1.0f), out _);
                 Material cross = MakeMaterial(new Color(1.0f, 0.8f, 0.1f, 1.0f), out _);
+                materials = new[] { red, tapeRed, tapeWhite, floor, cross };
 
                 // Tape and cross materials may be null; Piece then leaves the primitive's default
                 // material in place. Only the wall and pad colours are required.
@@ -193,6 +196,8 @@ namespace ZenraNo.MoonSweepers
             {
                 if (root != null) UnityEngine.Object.Destroy(root);
                 root = null;
+                // The materials are not part of the root's hierarchy, so they are destroyed on their own.
+                if (materials != null) foreach (Material m in materials) if (m != null) UnityEngine.Object.Destroy(m);
             };
             // On refusal or failure text already holds Timed's reason. The final lambda builds the
             // end summary from the counters the lambdas update.

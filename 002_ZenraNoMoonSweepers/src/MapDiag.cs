@@ -142,7 +142,7 @@ namespace ZenraNo.MoonSweepers
                     v == "UNREAD" ? "UNREAD"
                                   : double.Parse(v, CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture);
                 // C) completedRegions / (zones - StationGroundCount) * 100 (6 dp)
-                string c6 = completed >= 0 && zones > 0 && stCount > 0
+                string c6 = completed >= 0 && zones > 0 && stCount >= 0
                     ? (completed * 100.0 / (double)(zones - stCount)).ToString("F6", CultureInfo.InvariantCulture)
                     : "UNREAD";
 
