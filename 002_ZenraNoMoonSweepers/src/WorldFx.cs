@@ -418,8 +418,9 @@ namespace ZenraNo.MoonSweepers
         {
             // The profile is an Il2Cpp object, so it needs the runtime type, and the result is
             // cast back to the managed wrapper.
-            var c = p.Add(Il2CppInterop.Runtime.Il2CppType.Of<T>(), true).Cast<T>();
-            _adding?.Add(Il2CppInterop.Runtime.Il2CppType.Of<T>());
+            var type = Il2CppInterop.Runtime.Il2CppType.Of<T>();
+            var c = p.Add(type, true).Cast<T>();
+            _adding?.Add(type);
             return c;
         }
         internal static bool Night(float seconds, out string text)
