@@ -32,7 +32,7 @@ namespace ZenraNo.MoonSweepers;
                 var sb = new StringBuilder(1 << 20);
                 var counts = new List<string>();
                 sb.Append("{\n\"generated\":\"").Append(DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
-                sb.Append("\",\n\"plugin\":\"").Append("0.0.64");
+                sb.Append("\",\n\"plugin\":\"").Append(Plugin.PluginVersion);
                 sb.Append("\",\n\"unit\":\"dollars\",\n\"roots\":{\n");
                 bool first = true;
                 // A getter, or a value being written, that throws becomes an error object for that

@@ -61,7 +61,7 @@ internal static class GameBridge
             BridgeOptions options = new BridgeOptions
             {
                 DiscoveryFile = DiscoveryFile,
-                PluginVersion = "0.0.64",
+                PluginVersion = Plugin.PluginVersion,
                 GameBuild = "Unity " + gameBuild,
                 Capabilities = ActionCatalog.Ids()
             };
@@ -906,8 +906,7 @@ internal static class GameBridge
         try { camera = (Camera.main != null).ToString(); } catch { }
         try { hud = (UnityEngine.Object.FindFirstObjectByType<MoonPlayerHud>() != null).ToString(); } catch { }
         try { scene = SceneManager.GetActiveScene().name; } catch { }
-        // The plugin version here has to match PluginVersion in Start.
-        return "plugin=0.0.64 scene=" + scene + " inGame=" + inGame + " loading=" + loading
+        return "plugin=" + Plugin.PluginVersion + " scene=" + scene + " inGame=" + inGame + " loading=" + loading
                + " crewJoined=" + crew + " world=" + world + " camera=" + camera + " hud=" + hud
                + " frame=" + UnityEngine.Time.frameCount + " t=" + UnityEngine.Time.realtimeSinceStartup.ToString("F1");
     }

@@ -187,7 +187,7 @@ namespace ZenraNo.MoonSweepers
                     Plugin.Logger?.LogInfo("map diagnostics: writing " + _path);
                     File.AppendAllText(_path,
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) +
-                        " | ==== ZenraNo map diagnostics 0.0.64 (read-only; UNREAD = could not be read, never a 0 or 1) ====" + Environment.NewLine);
+                        " | ==== ZenraNo map diagnostics " + Plugin.PluginVersion + " (read-only; UNREAD = could not be read, never a 0 or 1) ====" + Environment.NewLine);
                 }
 
                 File.AppendAllText(_path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " | " + line + Environment.NewLine);
