@@ -135,7 +135,7 @@ internal static class DustBurst
             CmdId = cmd.Id, T0 = t0, World = world, Centre = centre,
             Up = up, E1 = e1, E2 = e2, Radius = r, Units = units,
             Rng = new System.Random(Environment.TickCount ^ units),
-            Widths = DustPlan.Strokes(units, width, 12f),
+            Widths = DustPlan.Strokes(units, width, DustPlan.MaxStroke),
         };
         j.Spacing = Math.Max(0.5f, j.Widths[0] * SpiralSpacing);
         j.Deadline = Time.realtimeSinceStartup + JobSeconds;

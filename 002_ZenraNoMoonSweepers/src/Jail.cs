@@ -17,7 +17,7 @@ namespace ZenraNo.MoonSweepers
         /// </summary>
         private const float Radius = 3.2f;
         private const float Height = 12.0f;
-        private const float Segments = 16.0f;
+        private const int Segments = 16;
 
         private static string F(float v)
         {
@@ -150,7 +150,7 @@ namespace ZenraNo.MoonSweepers
 
                 // The fence: a red wall ringing the plot, with red and white barrier tape
                 // just inside it. Only the wall segments keep their colliders.
-                int n = 16;
+                int n = Segments;
                 // One arc length per segment: 2π·3.2/16 ≈ 1.257 m. Walls are scaled 1.08 and tape
                 // 1.02 times this so neighbouring segments overlap without gaps.
                 float segW = (2.0f * Mathf.PI * Radius) / n;

@@ -200,7 +200,7 @@ namespace ZenraNo.MoonSweepers.Bridge
                 var root = doc.RootElement;
                 if (root.ValueKind != JsonValueKind.Object) { why = "discovery file is not an object"; return false; }
                 if (!root.TryGetProperty("protocol", out var p) || p.ValueKind != JsonValueKind.Number
-                    || !p.TryGetInt32(out var v) || v != 1)
+                    || !p.TryGetInt32(out var v) || v != Protocol.Version)
                 { why = "unsupported protocol"; return false; }
 
                 string? pipeName = root.TryGetProperty("pipe", out var pn) && pn.ValueKind == JsonValueKind.String ? pn.GetString() : null;
@@ -278,7 +278,7 @@ namespace ZenraNo.MoonSweepers.Bridge
                         byte[] data = System.Text.Encoding.UTF8.GetBytes(line + "\n");
                         // 8193 is the 8192-byte line limit plus the newline. Oversized outgoing
                         // lines are counted as dropped, and the loop goes on to the next one.
-                        if (data.Length > 8193) { Interlocked.Increment(ref Dropped); continue; }
+                        if (data.Length > Protocol.MaxLineBytes + 1) { Interlocked.Increment(ref Dropped); continue; }
                         await pipe.WriteAsync(data, 0, data.Length, ct).ConfigureAwait(false);
                         await pipe.FlushAsync(ct).ConfigureAwait(false);
                         Interlocked.Increment(ref Sent);
@@ -295,7 +295,7 @@ namespace ZenraNo.MoonSweepers.Bridge
             // The 2048-byte chunk buffer is separate from the 8192-byte line buffer. A line can
             // span many reads, and one read can hold several lines.
             byte[] lineBuf = new byte[2048];
-            byte[] line = new byte[8192];
+            byte[] line = new byte[Protocol.MaxLineBytes];
             int nLine = 0;
             int badInARow = 0;
             bool welcomed = false;
@@ -335,9 +335,9 @@ namespace ZenraNo.MoonSweepers.Bridge
                         nLine = 0;
                         continue;
                     }
-                    if (nLine >= 8192)
+                    if (nLine >= Protocol.MaxLineBytes)
                     {
-                        Enqueue(Protocol.Error(null, "too_large", "line exceeds " + 8192 + " bytes"));
+                        Enqueue(Protocol.Error(null, "too_large", "line exceeds " + Protocol.MaxLineBytes + " bytes"));
                         // This short delay gives the writer a chance to send the too_large error
                         // before the session is torn down.
                         await FlushQuicklyAsync().ConfigureAwait(false);
@@ -380,7 +380,7 @@ namespace ZenraNo.MoonSweepers.Bridge
                         // A welcome with the wrong protocol version is fatal even after the
                         // session was welcomed. Repeated valid welcomes are accepted but counted
                         // only once.
-                        if (!root.TryGetProperty("protocol", out var pEl) || !pEl.TryGetInt32(out var pv) || pv != 1)
+                        if (!root.TryGetProperty("protocol", out var pEl) || !pEl.TryGetInt32(out var pv) || pv != Protocol.Version)
                             throw new IOException("ZenraNo speaks a different protocol version");
                         if (!welcomed)
                         {

@@ -90,7 +90,7 @@ namespace ZenraNo.MoonSweepers.Bridge
                 if (Protocol.IsSafeId(s)) id = s;
             }
             // Without a safe id the error carries a null id, so an unsafe id is never echoed back.
-            if (id == null) return new Decision(null, "bad_id", "id must be 1-" + 40 + " chars of [A-Za-z0-9_.-]");
+            if (id == null) return new Decision(null, "bad_id", "id must be 1-" + Protocol.MaxId + " chars of [A-Za-z0-9_.-]");
 
             if (!msg.TryGetProperty("action", out var actEl) || actEl.ValueKind != JsonValueKind.String)
                 return new Decision(id, "bad_action", "action must be a string");

@@ -49,7 +49,7 @@ namespace ZenraNo.MoonSweepers.Bridge
         private const int MaxTextChars = 6000;
         private const int MaxNameChars = 200;
         private const int MaxPipeName = 64;
-        private const int MaxId = 40;
+        internal const int MaxId = 40;
 
         /// <summary>
         /// Every inbound parse uses these: no comments, no trailing commas, and a shallow depth,
