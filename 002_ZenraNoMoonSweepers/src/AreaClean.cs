@@ -61,7 +61,7 @@ namespace ZenraNo.MoonSweepers;
                 var cam = Camera.main;
                 if (world == null || cam == null) { text = "no world / camera"; return false; }
                 var center = world.transform.position;
-                var surfDir = (Vector3)(cam.transform.position - center);
+                var surfDir = cam.transform.position - center;
                 float alt = surfDir.magnitude;
                 // This guards the division by alt below. The pilot position is taken from the main
                 // camera.

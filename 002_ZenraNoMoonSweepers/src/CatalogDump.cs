@@ -76,8 +76,7 @@ namespace ZenraNo.MoonSweepers;
                     "MoonCollector", "MoonLaunchCapsule", "MoonProductionState", "MoonRobotVacuum",
                     "MoonRobotDock", "MoonWalker", "MoonDustInventory", "MoonToolbelt", "MoonLandmarks", "MoonRegions"})
                 {
-                    var c = cls;
-                    Root("static:" + c, () => StaticsOf(c));
+                    Root("static:" + cls, () => StaticsOf(cls));
                 }
 
                 // The live engine objects: scalar state only.

@@ -536,14 +536,13 @@ namespace ZenraNo.MoonSweepers
                 + " | 257th row/col changes RAW " + T.Raw.BorderChanged + " DATA " + T.Data.BorderChanged);
             L("TOTAL border mirrors: raw mismatches=" + T.TwinMismatchRaw + " data mismatches=" + T.TwinMismatchData
                 + " (pairs not checkable: " + T.TwinUnavailable + ")");
-            long reported = reportedChanged;
-            L("RETURN VALUE (MEASURED facts): CleanStroke reported=" + reported + "; unique changed cells=" + T.Union
+            L("RETURN VALUE (MEASURED facts): CleanStroke reported=" + reportedChanged + "; unique changed cells=" + T.Union
                 + "; raw lowering writes seen (owned " + T.Raw.Lowered + " + 257th row/col " + T.Raw.BorderLowered + ")=" + rawLow
-                + "; reported minus raw writes=" + (reported - rawLow));
+                + "; reported minus raw writes=" + (reportedChanged - rawLow));
             L("RETURN VALUE (from the code, verified): CleanStroke returns Paint's count (cells whose RAW value was lowered, summed over chunks, border row/col writes included) plus the sum of PolishDust's return values. A cell lowered by both is counted twice.");
             L("RETURN VALUE (NOT proven): PolishDust's share cannot be separated by before/after copies. Reference numbers only: data lowered while raw unchanged=" + T.DataLoweredRawUnchanged
                 + "; changed cells with data<raw after=" + T.DataBelowRawAfterChanged + ". Hypothesis H1 (unproven): PolishDust events == the latter; it would predict " + (rawLow + T.DataBelowRawAfterChanged)
-                + " and differs from the reported value by " + (reported - (rawLow + T.DataBelowRawAfterChanged)) + ". Compare across several runs before believing H1.");
+                + " and differs from the reported value by " + (reportedChanged - (rawLow + T.DataBelowRawAfterChanged)) + ". Compare across several runs before believing H1.");
             LogRegion(L, "before", before.Region);
             LogRegion(L, "after ", after.Region);
             if (before.Region.Ok && after.Region.Ok)
@@ -568,7 +567,7 @@ namespace ZenraNo.MoonSweepers
                 .Append(" dataLow=").Append(T.Data.Lowered)
                 .Append(" raised=").Append(T.Raw.Raised + T.Data.Raised)
                 .Append(" created=").Append(T.Created)
-                .Append(" reported=").Append(reported)
+                .Append(" reported=").Append(reportedChanged)
                 .Append(" cover=").Append(cover ? "OK" : "PROBLEM");
             return one.ToString();
         }

@@ -132,18 +132,18 @@ namespace ZenraNo.MoonSweepers
 
                 // A) statClean / statAvailable * 100 (6 dp)
                 string a6 = pctAlive && sClean >= 0 && sAvail > 1
-                    ? (sClean * 100.0 / (double)sAvail).ToString("F6", CultureInfo.InvariantCulture)
+                    ? (sClean * 100.0 / sAvail).ToString("F6", CultureInfo.InvariantCulture)
                     : "UNREAD";
                 // B) completedRegions / (zones - collectorObjects) * 100 (6 dp)
                 string b6 = completed >= 0 && zones > 0 && _collectors > 0
-                    ? (completed * 100.0 / (double)(zones - _collectors)).ToString("F6", CultureInfo.InvariantCulture)
+                    ? (completed * 100.0 / (zones - _collectors)).ToString("F6", CultureInfo.InvariantCulture)
                     : "UNREAD";
                 Func<string, string> f2 = (string v) =>
                     v == "UNREAD" ? "UNREAD"
                                   : double.Parse(v, CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture);
                 // C) completedRegions / (zones - StationGroundCount) * 100 (6 dp)
                 string c6 = completed >= 0 && zones > 0 && stCount >= 0
-                    ? (completed * 100.0 / (double)(zones - stCount)).ToString("F6", CultureInfo.InvariantCulture)
+                    ? (completed * 100.0 / (zones - stCount)).ToString("F6", CultureInfo.InvariantCulture)
                     : "UNREAD";
 
                 string avMatch = pctAlive && sAvail > 1 && zones > 0 && stCount >= 0

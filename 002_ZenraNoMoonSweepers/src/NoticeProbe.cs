@@ -282,9 +282,9 @@ public class NoticeProbe : MonoBehaviour
             Vector3 forward = t.forward;
             // PopupDistance metres along the camera's gaze direction.
             Vector3 pos = new Vector3(
-                origin.x + (float)forward.x * PopupDistance,
-                origin.y + (float)forward.y * PopupDistance,
-                origin.z + (float)forward.z * PopupDistance);
+                origin.x + forward.x * PopupDistance,
+                origin.y + forward.y * PopupDistance,
+                origin.z + forward.z * PopupDistance);
 
             Trace($"calling MoonMoneyPopup.Spawn(pos=({pos.x:F1},{pos.y:F1},{pos.z:F1}), up, \"{PopupText}\", money-style={PopupStyleMoney}) in front of Camera.main \"{cam.gameObject.name}\"");
             MoonMoneyPopup popup = MoonMoneyPopup.Spawn(pos, Vector3.up, PopupText, PopupStyleMoney);

@@ -33,7 +33,7 @@ namespace ZenraNo.MoonSweepers
             // job.
             var job = new Job { World = world, Ids = new List<int>(ids), Points = new List<Vector3>(points), Start = new List<double>(), Due = new float[Steps.Length] };
             // Read before any step runs, as the baseline each log line shows.
-            foreach (int id in ids) job.Start.Add((double)world.RegionRemainingDust(id));
+            foreach (int id in ids) job.Start.Add(world.RegionRemainingDust(id));
             float now = Time.realtimeSinceStartup;
             // Absolute realtime, unaffected by Time.timeScale: scheduled at 100 they fall at 100,
             // 100.5, 101.5 and 103.
