@@ -90,7 +90,7 @@ internal class Program
             GameAssemblyPath = null,
         };
 
-        using var lf = LoggerFactory.Create(b => b.AddProvider(new Plain()));
+        using var lf = LoggerFactory.Create(b => b.AddProvider(new ConsoleLoggerProvider()));
         var gen = Il2CppInteropGenerator.Create(opts).AddLogger(lf.CreateLogger("gen"));
         gen.AddInteropAssemblyGenerator();
         gen.Run();
@@ -111,7 +111,7 @@ internal class Program
     }
 }
 
-internal sealed class Plain : ILoggerProvider
+internal sealed class ConsoleLoggerProvider : ILoggerProvider
 {
     public ILogger CreateLogger(string categoryName) => new ConsoleLogger();
     public void Dispose() { }

@@ -327,20 +327,20 @@ internal static class GameBridge
                 // OverflowException on NaN, infinity or values out of decimal range, and Pump's
                 // catch answers that failure.
                 decimal percent = (decimal)(double)cmd.Params["percent"];
-                bool ok = Experiments.TryTax(percent, out bool would, out string line);
+                bool ok = Experiments.TryTax(percent, out bool refused, out string line);
                 Plugin.Logger?.LogInfo("ExpTax: " + line);
-                // The third flag is false only when the call failed and also reported `would` as
+                // The third flag is false only when the call failed and also reported `refused` as
                 // true.
-                client.SendResult(cmd.Id, ok, ok || !would, line, 0, Ms(t0));
+                client.SendResult(cmd.Id, ok, ok || !refused, line, 0, Ms(t0));
                 return;
             }
 
             case "exp.take":  // experiment: a chunk of the player's cash away
             {
                 decimal amount = (decimal)(double)cmd.Params["amount"];
-                bool ok = Experiments.TryTake(amount, out bool would, out string line);
+                bool ok = Experiments.TryTake(amount, out bool refused, out string line);
                 Plugin.Logger?.LogInfo("ExpTake: " + line);
-                client.SendResult(cmd.Id, ok, ok || !would, line, 0, Ms(t0));
+                client.SendResult(cmd.Id, ok, ok || !refused, line, 0, Ms(t0));
                 return;
             }
 
@@ -811,21 +811,21 @@ internal static class GameBridge
 
             case "sector.cancel":
             {
-                bool cleanC = Sector.Cancel(out string line);
+                bool cancelled = Sector.Cancel(out string line);
                 // The command counts as done if any of the three jobs was cancelled.
-                if (SectorFill.Cancel(out string? f2))
+                if (SectorFill.Cancel(out string? fillLine))
                 {
                     // Sector's "no sector..." text is dropped once another job reports a cancel.
                     // For example, "no sector job" plus "fill cancelled" gives just "fill
                     // cancelled". After that the line no longer starts with "no sector", so a
-                    // third part is appended with "; ". A null f2 or f3 concatenates as empty.
-                    cleanC = true; line = (line.StartsWith("no sector") ? "" : line + "; ") + f2;
+                    // third part is appended with "; ". A null fillLine or areaLine concatenates as empty.
+                    cancelled = true; line = (line.StartsWith("no sector") ? "" : line + "; ") + fillLine;
                 }
-                if (AreaClean.Cancel(out string? f3))
+                if (AreaClean.Cancel(out string? areaLine))
                 {
-                    cleanC = true; line = (line.StartsWith("no sector") ? "" : line + "; ") + f3;
+                    cancelled = true; line = (line.StartsWith("no sector") ? "" : line + "; ") + areaLine;
                 }
-                client.SendResult(cmd.Id, cleanC, cleanC, line, 0, Ms(t0));
+                client.SendResult(cmd.Id, cancelled, cancelled, line, 0, Ms(t0));
                 return;
             }
 

@@ -294,7 +294,7 @@ namespace ZenraNo.MoonSweepers.Bridge
         {
             // The 2048-byte chunk buffer is separate from the 8192-byte line buffer. A line can
             // span many reads, and one read can hold several lines.
-            byte[] lineBuf = new byte[2048];
+            byte[] chunk = new byte[2048];
             byte[] line = new byte[Protocol.MaxLineBytes];
             int nLine = 0;
             int badInARow = 0;
@@ -311,7 +311,7 @@ namespace ZenraNo.MoonSweepers.Bridge
                     deadline.CancelAfter(welcomed ? _o.SilenceTimeoutMs : _o.HandshakeTimeoutMs);
                     try
                     {
-                        read = await pipe.ReadAsync(lineBuf, 0, lineBuf.Length, deadline.Token).ConfigureAwait(false);
+                        read = await pipe.ReadAsync(chunk, 0, chunk.Length, deadline.Token).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException) when (!sessionCt.IsCancellationRequested)
                     {
@@ -322,7 +322,7 @@ namespace ZenraNo.MoonSweepers.Bridge
 
                 for (int i = 0; i < read; i++)
                 {
-                    byte b = lineBuf[i];
+                    byte b = chunk[i];
                     if (b == (byte)'\n')
                     {
                         // Empty lines, such as those from consecutive newlines, are skipped and

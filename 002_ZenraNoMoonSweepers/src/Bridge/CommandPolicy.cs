@@ -108,16 +108,15 @@ namespace ZenraNo.MoonSweepers.Bridge
             }
 
             var decided = new Dictionary<string, object?>(StringComparer.Ordinal);
-            JsonElement apply = default;
-            bool hasParams = msg.TryGetProperty("params", out apply);
-            if (hasParams && apply.ValueKind != JsonValueKind.Object && apply.ValueKind != JsonValueKind.Null)
+            bool hasParams = msg.TryGetProperty("params", out var paramsEl);
+            if (hasParams && paramsEl.ValueKind != JsonValueKind.Object && paramsEl.ValueKind != JsonValueKind.Null)
                 return new Decision(id, "bad_params", "params must be an object");
 
-            if (hasParams && apply.ValueKind == JsonValueKind.Object)
+            if (hasParams && paramsEl.ValueKind == JsonValueKind.Object)
             {
                 // Unknown parameter names are rejected and never ignored. The name is truncated to
                 // 24 characters in the error message.
-                foreach (var prop in apply.EnumerateObject())
+                foreach (var prop in paramsEl.EnumerateObject())
                 {
                     if (!spec.Params.TryGetValue(prop.Name, out var pspec))
                         return new Decision(id, "bad_params", "unknown parameter '" + Protocol.Truncate(prop.Name, 24) + "'");
