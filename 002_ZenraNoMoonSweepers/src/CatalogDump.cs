@@ -219,11 +219,11 @@ namespace ZenraNo.MoonSweepers;
             if (v is IDictionary d)
             {
                 sb.Append('{');
-                bool f = true;
+                bool first = true;
                 foreach (DictionaryEntry kv in d)
                 {
-                    if (!f) sb.Append(',');
-                    f = false;
+                    if (!first) sb.Append(',');
+                    first = false;
                     // Keys are turned into strings with the invariant culture, since JSON keys
                     // must be strings.
                     sb.Append(Q(Convert.ToString(kv.Key, CultureInfo.InvariantCulture))).Append(':');
@@ -247,14 +247,14 @@ namespace ZenraNo.MoonSweepers;
                 if (!(v is Il2CppObjectBase) || IsList(t))
                 {
                     sb.Append('[');
-                    bool f = true;
+                    bool first = true;
                     int c = 0;
                     try
                     {
                         foreach (var item in e)
                         {
-                            if (!f) sb.Append(',');
-                            f = false;
+                            if (!first) sb.Append(',');
+                            first = false;
                             Write(sb, item, depth + 1, seen);
                             // The count is checked after the item is written, so the item that
                             // passes 5000 is still in the output.

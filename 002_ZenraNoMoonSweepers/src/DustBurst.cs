@@ -204,20 +204,20 @@ internal static class DustBurst
                 j.Attempts++;
                 float width = j.Widths[j.Next];
                 // p is passed as both ends of the stroke.
-                int raised = j.World.CleanStroke(p, p, width, 1f);
+                int changed = j.World.CleanStroke(p, p, width, 1f);
                 // Changed cells count toward the total even when the stroke is not counted as
                 // written.
-                if (raised > 0)
+                if (changed > 0)
                 {
-                    j.Changed += raised;
-                    int area = (int)Math.Round(width * 10f);
-                    _full.TryGetValue(area, out int full);
+                    j.Changed += changed;
+                    int tenths = (int)Math.Round(width * 10f);
+                    _full.TryGetValue(tenths, out int full);
                     // The first stroke of a width sets the best count for that width and always
                     // counts as written.
-                    if (raised > full) _full[area] = full = raised;
+                    if (changed > full) _full[tenths] = full = changed;
                     // With a best count of 400 cells, a stroke changing 200 counts as written,
                     // while one changing 199 is retried at the next place.
-                    if (raised * 2 >= full)
+                    if (changed * 2 >= full)
                     {
                         j.Strokes++;
                         j.Next++;

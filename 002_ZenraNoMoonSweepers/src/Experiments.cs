@@ -38,15 +38,15 @@ internal static class Experiments
                 }
                 maxPay = lo;
             }
-            var banknote = "NA";
+            var maxTrick = "NA";
             var int10 = "NA";
             var bits10 = "NA";
             // Each optional probe has its own try, so a failure shows as NA without losing the
             // rest of the report.
-            try { banknote = Money(ToDecimal(MoonWorld.MaxTrickDollars)); } catch { }
+            try { maxTrick = Money(ToDecimal(MoonWorld.MaxTrickDollars)); } catch { }
             try { int10 = Money(ToDecimal(FromInt(10))); bits10 = Money(ToDecimal(FromBits(10m))); } catch { }
             text = "wallet balance=" + Money(balance) + " maxTrickPay=" + Money(maxPay) +
-                   " maxTrickDollars=" + banknote + " int10=" + int10 + " bits10=" + bits10 + " unit=dollars";
+                   " maxTrickDollars=" + maxTrick + " int10=" + int10 + " bits10=" + bits10 + " unit=dollars";
             return true;
         }
         catch (Exception e) { text = e.GetType().Name + ": " + e.Message; return false; }

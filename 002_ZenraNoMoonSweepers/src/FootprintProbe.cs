@@ -117,8 +117,8 @@ namespace ZenraNo.MoonSweepers
 
             // Ring axes from the camera; world axes when there is no main camera.
             Transform cam = Camera.main != null ? Camera.main.transform : null;
-            Vector3 up = cam != null ? cam.right : new Vector3(1f, 0f, 0f);
-            Vector3 n2 = cam != null ? cam.forward : new Vector3(0f, 0f, 1f);
+            Vector3 right = cam != null ? cam.right : new Vector3(1f, 0f, 0f);
+            Vector3 forward = cam != null ? cam.forward : new Vector3(0f, 0f, 1f);
 
             Dictionary<int, MoonWorld.Chunk> chunks = new Dictionary<int, MoonWorld.Chunk>();
             Vector2 chunkUv = default;
@@ -134,9 +134,9 @@ namespace ZenraNo.MoonSweepers
                     double th = i * 2.0 * System.Math.PI / RingPoints;
                     float cos = (float)System.Math.Cos(th) * cap.RingRadius;
                     float sin = (float)System.Math.Sin(th) * cap.RingRadius;
-                    p = new Vector3(point.x + up.x * cos + n2.x * sin,
-                                    point.y + up.y * cos + n2.y * sin,
-                                    point.z + up.z * cos + n2.z * sin);
+                    p = new Vector3(point.x + right.x * cos + forward.x * sin,
+                                    point.y + right.y * cos + forward.y * sin,
+                                    point.z + right.z * cos + forward.z * sin);
                 }
                 MoonWorld.Chunk c = world.ChunkAt(new Vector3(p.x - centre.x, p.y - centre.y, p.z - centre.z), ref chunkUv);
                 if (c == null) { cap.Notes.Add("ring point " + i + ": no chunk"); continue; }

@@ -204,15 +204,15 @@ namespace ZenraNo.MoonSweepers
             if (!Timed.Start("pl.jail", "jail", seconds, apply, tick, revert, out text, () => "walls " + walls + ", guard moved the player back " + clamps + " time(s)")) return false;
 
             // Whether the physics layers of the walker and the cage collide at all.
-            int k1 = me.gameObject.layer;
+            int walkerLayer = me.gameObject.layer;
             // Root is set only by apply. When Timed does not run it at once, layer 0 is reported.
-            int k2 = root != null ? root.layer : 0;
+            int cageLayer = root != null ? root.layer : 0;
             string collides = "unknown";
             // If the two layers ignore each other, the walls stop nothing, and only the teleport
             // guard keeps the player in.
-            try { collides = Physics.GetIgnoreLayerCollision(k1, k2) ? "IGNORED (the cage cannot stop the walker by collision)" : "enabled"; }
+            try { collides = Physics.GetIgnoreLayerCollision(walkerLayer, cageLayer) ? "IGNORED (the cage cannot stop the walker by collision)" : "enabled"; }
             catch { }
-            text += "; VISIBLE: pad + " + walls + " red wall segments + barrier tape (material '" + shader + "'); BLOCKING: wall colliders on layer " + k2 + " (walker layer " + k1 + ", ground layer " + groundLayer + ", layer collision " + collides + ") + a guard that moves the player back inside radius " + F(Radius) + " m";
+            text += "; VISIBLE: pad + " + walls + " red wall segments + barrier tape (material '" + shader + "'); BLOCKING: wall colliders on layer " + cageLayer + " (walker layer " + walkerLayer + ", ground layer " + groundLayer + ", layer collision " + collides + ") + a guard that moves the player back inside radius " + F(Radius) + " m";
             Plugin.Logger?.LogInfo("pl.jail: " + text);
             return true;
         }

@@ -79,14 +79,14 @@ namespace ZenraNo.MoonSweepers
                     catch { }
                 }
 
-                int sClean = -1, sTouched = -1, sAvail = -1, sSt = -1;
+                int sClean = -1, sTouched = -1, sAvail = -1, sStations = -1;
                 bool open = false;
                 if (_screen != null)
                 {
                     try { open = _screen.IsOpen; } catch { }
                     if (pctAlive)
                     {
-                        try { sClean = _screen.statClean; sTouched = _screen.statTouched; sAvail = _screen.statAvailable; sSt = _screen.statStations; }
+                        try { sClean = _screen.statClean; sTouched = _screen.statTouched; sAvail = _screen.statAvailable; sStations = _screen.statStations; }
                         catch { }
                     }
                 }
@@ -162,7 +162,7 @@ namespace ZenraNo.MoonSweepers
                     "statClean=" + (pctAlive ? N(sClean) : "UNREAD") + " " +
                     "statTouched=" + (pctAlive ? N(sTouched) : "UNREAD") + " " +
                     "statAvailable=" + (pctAlive ? N(sAvail) : "UNREAD") + " " +
-                    "statStations=" + (pctAlive ? N(sSt) : "UNREAD") + " " +
+                    "statStations=" + (pctAlive ? N(sStations) : "UNREAD") + " " +
                     "| completedRegions=" + N(completed) + " touchedRegions=" + N(touched) +
                     " zones=" + N(zones) + " collectorObjects=" + N(_collectors) +
                     " stationGroundCount=" + N(stCount) +

@@ -15,7 +15,7 @@ internal static class MoonProgress
     private static bool _sentInactive = true;
 
     private static MoonCleaners.MoonWorld _world;
-    private static int _n;                       // total zones of the current world
+    private static int _zones;                   // total zones of the current world
     private static int _lastDone = -1;
     private static int _lastTouched = -1;
     private static int _available = -1;          // sector-screen total, -1 when unknown
@@ -86,7 +86,7 @@ internal static class MoonProgress
                 var w = UnityEngine.Object.FindFirstObjectByType<MoonCleaners.MoonWorld>();
                 if (w == null || w.Regions == null) return;
                 _world = w;
-                _n = w.Regions.Count;
+                _zones = w.Regions.Count;
                 // The counters restart at -1, so the first readings from a new world always differ
                 // and get published.
                 _lastDone = -1; _lastTouched = -1;
@@ -96,14 +96,14 @@ internal static class MoonProgress
                 _dirty = true;
                 _wasActive = true;
                 _sentInactive = false;
-                Plugin.Logger?.LogInfo($"moon progress: world found, {_n} zones");
+                Plugin.Logger?.LogInfo($"moon progress: world found, {_zones} zones");
             }
 
             // The available-sector total, queried at most once a second.
             if (now >= _nextAvailable)
             {
                 _nextAvailable = now + 1f;
-                int avail = MapStats.Available(_world, _n, now);
+                int avail = MapStats.Available(_world, _zones, now);
                 if (avail != _available)
                 {
                     _available = avail;
@@ -130,7 +130,7 @@ internal static class MoonProgress
             _pct = MoonSweepers.ProgressMath.MoonPercent(done, _available);
             client.SendLatest(true, MoonSweepers.Bridge.Protocol.Prog(
                 ++_seq, UnixMs(), true,
-                done, _available > 1 ? _available : _n, touched, _pct, 0f, _zone, _zonePct));
+                done, _available > 1 ? _available : _zones, touched, _pct, 0f, _zone, _zonePct));
         }
         catch (Exception e)
         {
@@ -185,8 +185,8 @@ internal static class MoonProgress
         if (len <= 1f) return;
         // Find receives a unit vector from the world origin toward the camera.
         int region = _world.Regions.Find(local / len);
-        // A region outside 0.._n-1 publishes -1 as its percent.
-        double pct = region >= 0 && region < _n
+        // A region outside 0.._zones-1 publishes -1 as its percent.
+        double pct = region >= 0 && region < _zones
             ? Math.Round(_world.RegionProgress(region) * 100.0, 3)
             : -1;
         // The percent is rounded to 3 decimals, so the 0.0005 threshold fires on any one-step

@@ -79,12 +79,12 @@ internal static class Sector
         {
             // A corner of length ~1 is already a direction; otherwise, if it lies near
             // the moon sphere, it is a world position and is taken relative to the centre.
-            Vector3 uu = corners[k].magnitude > 0.5f && corners[k].magnitude < 1.5f
+            Vector3 dir = corners[k].magnitude > 0.5f && corners[k].magnitude < 1.5f
                 ? corners[k]
                 : (Mathf.Abs((corners[k] - centre).magnitude - radius) < radius * 0.2f ? corners[k] - centre : corners[k]);
             // With radius 100, the band is 80 to 120 m from the centre. A corner outside that
             // band, and not of length about 1, is normalised as it stands.
-            c[k] = Norm(uu);
+            c[k] = Norm(dir);
             mid += c[k];
         }
         Vector3 m0 = Norm(mid);
@@ -134,8 +134,8 @@ internal static class Sector
             float radius = userRaw.magnitude;
             if (!(radius > 1f)) { text = "the camera is at the moon centre"; return false; }
             Vector3 user = userRaw / radius;
-            int have = regions.Find(user);
-            if (have < 0 || have >= regions.Count) { text = "the player is not inside a sector (Find returned " + have + ")"; return false; }
+            int current = regions.Find(user);
+            if (current < 0 || current >= regions.Count) { text = "the player is not inside a sector (Find returned " + current + ")"; return false; }
 
             // Build the target list: the sector you are in first (cleaning under your
             // feet is what you want), then the rest ordered by angle from you.
@@ -146,10 +146,10 @@ internal static class Sector
             if (count > 1)
             {
                 List<KeyValuePair<float, int>> all = new List<KeyValuePair<float, int>>();
-                for (int i2 = 0; i2 < regions.Count; i2++)
+                for (int id = 0; id < regions.Count; id++)
                 {
-                    if (i2 == have || world.IsRegionComplete(i2)) continue;      // skip done ones
-                    Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> cs = regions.Corners(i2);
+                    if (id == current || world.IsRegionComplete(id)) continue;      // skip done ones
+                    Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> cs = regions.Corners(id);
                     if (cs == null || cs.Length < 3) continue;
                     Vector3 m = Vector3.zero;
                     for (int k = 0; k < cs.Length; k++)
@@ -162,16 +162,16 @@ internal static class Sector
                     }
                     // The key is the angle in degrees between the player's direction and the
                     // sector midpoint.
-                    all.Add(new KeyValuePair<float, int>(Vector3.Angle(user, Norm(m)), i2));
+                    all.Add(new KeyValuePair<float, int>(Vector3.Angle(user, Norm(m)), id));
                 }
                 all.Sort(delegate(KeyValuePair<float, int> a, KeyValuePair<float, int> b) { return a.Key.CompareTo(b.Key); });
                 // The sector you are in first — cleaning under your feet is the normal
                 // case and the nearest one — then the rest nearest-first.
-                if (!world.IsRegionComplete(have)) targets.Add(have);
+                if (!world.IsRegionComplete(current)) targets.Add(current);
                 // Fill to `count` with the remaining incomplete sectors, nearest first.
                 for (int i = 0; i < all.Count && targets.Count < count; i++) targets.Add(all[i].Value);
             }
-            else targets.Add(have);
+            else targets.Add(current);
 
             if (targets.Count == 0) { text = "every sector near you is already complete (nothing to do)"; return false; }
 

@@ -57,41 +57,41 @@ namespace ZenraNo.MoonSweepers {
                 var w = UnityEngine.Object.FindFirstObjectByType<MoonWorld>();
                 var cam = Camera.main;
                 if (w == null || cam == null) { text = "no world / camera"; return false; }
-                var rs0 = w.Regions;
-                if (rs0 == null) { text = "world.Regions is null"; return false; }
-                var centre0 = w.transform.position;
-                var dir0 = cam.transform.position - centre0;
-                var radial0 = dir0.magnitude;
+                var regions = w.Regions;
+                if (regions == null) { text = "world.Regions is null"; return false; }
+                var centre = w.transform.position;
+                var dir = cam.transform.position - centre;
+                var radial = dir.magnitude;
                 // Guards the division below; Find is given a unit direction from the moon centre.
-                if (radial0 <= 1f) { text = "the camera is at the moon centre"; return false; }
-                int region = rs0.Find(dir0 / radial0);
-                if (region < 0 || region >= rs0.Count) { text = "the player is not inside a sector (Find returned " + region + ")"; return false; }
+                if (radial <= 1f) { text = "the camera is at the moon centre"; return false; }
+                int region = regions.Find(dir / radial);
+                if (region < 0 || region >= regions.Count) { text = "the player is not inside a sector (Find returned " + region + ")"; return false; }
                 if (w.IsRegionComplete(region)) {
                     text = "REFUSED: sector " + region + " is COMPLETE; a completed sector cannot be refilled (its state is not in the dust pages)";
                     return false;
                 }
-                var corners0 = rs0.Corners(region);
-                if (corners0 == null || corners0.Length < 3) { text = "sector " + region + " has no corner data"; return false; }
+                var corners = regions.Corners(region);
+                if (corners == null || corners.Length < 3) { text = "sector " + region + " has no corner data"; return false; }
                 // The tangent basis is taken from the corner directions only; every disc position below is
                 // composed through the camera's own direction and radius.
-                var n0 = Vector3.zero;
-                var nr = new Vector3[corners0.Length];
-                for (int i = 0; i < corners0.Length; i++) {
-                    var crRel = corners0[i];
+                var sum = Vector3.zero;
+                var dirs = new Vector3[corners.Length];
+                for (int i = 0; i < corners.Length; i++) {
+                    var crRel = corners[i];
                     // A corner that already reads as a unit direction is used untouched; otherwise it is shifted
                     // by the moon centre when that puts it at the camera's radius.
                     Vector3 near;
                     if (crRel.magnitude > 0.5f && crRel.magnitude < 1.5f) near = crRel;
-                    else near = Mathf.Abs((crRel - centre0).magnitude - radial0) < (radial0 * 0.2f) ? (crRel - centre0) : crRel;
-                    nr[i] = Norm(near);
-                    n0 += nr[i];
+                    else near = Mathf.Abs((crRel - centre).magnitude - radial) < (radial * 0.2f) ? (crRel - centre) : crRel;
+                    dirs[i] = Norm(near);
+                    sum += dirs[i];
                 }
-                var centreA = Norm(n0);
+                var centreA = Norm(sum);
                 float maxAng = 0f;
-                for (int i = 0; i < nr.Length; i++) maxAng = Mathf.Max(maxAng, Vector3.Angle(centreA, nr[i]));
+                for (int i = 0; i < dirs.Length; i++) maxAng = Mathf.Max(maxAng, Vector3.Angle(centreA, dirs[i]));
                 // Arc length from the widest corner angle, e.g. 10° at radius 100 gives 0.1745 *
                 // 100 = 17.5 m.
-                float radiusM = maxAng * Mathf.Deg2Rad * radial0;
+                float radiusM = maxAng * Mathf.Deg2Rad * radial;
                 if (radiusM < 3f || radiusM > 60f) { text = "sector " + region + ": the corner geometry looks wrong (circumradius " + radiusM.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " m); refused"; return false; }
                 // Helper axis is up unless the centre direction is within about 26° of a pole (|y|
                 // >= 0.9), where the cross product with up would shrink towards zero.
@@ -104,13 +104,13 @@ namespace ZenraNo.MoonSweepers {
                 int half = Mathf.CeilToInt((radiusM + 1f) / Spacing);
                 // All candidates are collected and sorted together by distance from the sector centre, so the
                 // disc budget is spent on the nearest spots first.
-                var pre = new List<KeyValuePair<float, KeyValuePair<Vector3, float>>>();
+                var candidates = new List<KeyValuePair<float, KeyValuePair<Vector3, float>>>();
                 for (int gi = -half; gi <= half; gi++) {
                     for (int gk = -half; gk <= half; gk++) {
                         float right = gi * Spacing, forward = gk * Spacing;
                         // A point on the tangent plane at the camera's radius, turned back into a
                         // direction so it lands on the sphere.
-                        var cand = Norm(centreA * radial0 + t1 * right + t2 * forward);
+                        var cand = Norm(centreA * radial + t1 * right + t2 * forward);
                         if (w.Regions.Find(cand) != region) continue; // the disc stays inside the sector
                         float bigFullW = 0f;
                         // Only the first entry of Widths is used.
@@ -118,25 +118,25 @@ namespace ZenraNo.MoonSweepers {
                         if (bigFullW <= 0f) continue;
                         // Sort key is the squared tangent-plane distance from the sector centre;
                         // the position lies at the camera's radius.
-                        pre.Add(new KeyValuePair<float, KeyValuePair<Vector3, float>>(right * right + forward * forward, new KeyValuePair<Vector3, float>(centre0 + cand * radial0, bigFullW)));
+                        candidates.Add(new KeyValuePair<float, KeyValuePair<Vector3, float>>(right * right + forward * forward, new KeyValuePair<Vector3, float>(centre + cand * radial, bigFullW)));
                     }
                 }
                 // Only the big discs counted here are tested for coverage in the fine pass.
-                int bigCount = pre.Count;
+                int bigCount = candidates.Count;
                 // Fine pass: a candidate is skipped when a big disc centre lies within 0.9 of that disc's half width
                 int fineHalf = Mathf.CeilToInt((radiusM + 1f) / FineSpacing);
                 for (int gi = -fineHalf; gi <= fineHalf; gi++) {
                     for (int gk = -fineHalf; gk <= fineHalf; gk++) {
                         float right = gi * FineSpacing, forward = gk * FineSpacing;
-                        var cand = Norm(centreA * radial0 + t1 * right + t2 * forward);
+                        var cand = Norm(centreA * radial + t1 * right + t2 * forward);
                         if (w.Regions.Find(cand) != region) continue;
-                        var pos = centre0 + cand * radial0;
+                        var pos = centre + cand * radial;
                         bool covered = false;
                         for (int k = 0; k < bigCount; k++) {
                             // With the 12 m width, a fine spot within 12 * 0.45 = 5.4 m of a big
                             // disc centre counts as covered.
-                            var span = pre[k].Value.Value * 0.5f * 0.9f;
-                            var d = pre[k].Value.Key - pos;
+                            var span = candidates[k].Value.Value * 0.5f * 0.9f;
+                            var d = candidates[k].Value.Key - pos;
                             if (d.sqrMagnitude < span * span) { covered = true; break; }
                         }
                         if (covered) continue;
@@ -145,23 +145,23 @@ namespace ZenraNo.MoonSweepers {
                         if (fineFullW <= 0f) continue;
                         // The 1,000,000 offset sorts every fine disc after every big one; the
                         // largest big key allowed by the 60 m limit is 2 * 66² = 8712.
-                        pre.Add(new KeyValuePair<float, KeyValuePair<Vector3, float>>(1000000f + right * right + forward * forward, new KeyValuePair<Vector3, float>(pos, fineFullW)));
+                        candidates.Add(new KeyValuePair<float, KeyValuePair<Vector3, float>>(1000000f + right * right + forward * forward, new KeyValuePair<Vector3, float>(pos, fineFullW)));
                     }
                 }
-                if (pre.Count == 0) { text = "sector " + region + ": no disc fits inside the sector"; return false; }
+                if (candidates.Count == 0) { text = "sector " + region + ": no disc fits inside the sector"; return false; }
                 // List.Sort is not stable, so discs at equal distance may come out in any order.
-                pre.Sort((a, b) => a.Key.CompareTo(b.Key));
-                if (pre.Count > MaxDiscs) pre.RemoveRange(MaxDiscs, pre.Count - MaxDiscs);
-                var cand2 = new List<KeyValuePair<Vector3, float>>(pre.Count);
-                foreach (var kv in pre) cand2.Add(kv.Value);
-                var job = new Job { CmdId = cmdId, T0 = t0, World = w, Region = region, Discs = cand2,
+                candidates.Sort((a, b) => a.Key.CompareTo(b.Key));
+                if (candidates.Count > MaxDiscs) candidates.RemoveRange(MaxDiscs, candidates.Count - MaxDiscs);
+                var discs = new List<KeyValuePair<Vector3, float>>(candidates.Count);
+                foreach (var kv in candidates) discs.Add(kv.Value);
+                var job = new Job { CmdId = cmdId, T0 = t0, World = w, Region = region, Discs = discs,
                     NextAt = Time.realtimeSinceStartup, Before = w.RegionRemainingDust(region) };
                 // Time limit is the planned run plus 25 s slack, e.g. 400 discs give 400 * 0.15 +
                 // 25 = 85 s.
-                job.Deadline = Time.realtimeSinceStartup + cand2.Count * Gap + 25f;
+                job.Deadline = Time.realtimeSinceStartup + discs.Count * Gap + 25f;
                 _job = job;
-                text = "refill of sector " + region + " started: " + cand2.Count + " discs (circumradius " + radiusM.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)
-                    + " m), about " + (cand2.Count * Gap).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " s, remaining before " + job.Before.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
+                text = "refill of sector " + region + " started: " + discs.Count + " discs (circumradius " + radiusM.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)
+                    + " m), about " + (discs.Count * Gap).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " s, remaining before " + job.Before.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                 if (Plugin.Logger != null) Plugin.Logger.LogInfo("sector.fill: " + text);
                 return true;
             } catch (Exception e) {

@@ -5,7 +5,6 @@ using System.Text;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MoonCleaners;
 using UnityEngine;
-using AppSession = global::MoonCleaners.MoonSession;
 
 namespace ZenraNo.MoonSweepers;
 
@@ -237,7 +236,7 @@ internal static class Vehicles
         {
             // Every action is refused outside a running, fully loaded round and while a co-op crew
             // is joined.
-            if (!AppSession.InGame || AppSession.Loading)
+            if (!MoonSession.InGame || MoonSession.Loading)
             {
                 text = "not in a game round";
                 return false;
@@ -340,7 +339,7 @@ internal static class Vehicles
         later = null;
         try
         {
-            if (!AppSession.InGame || AppSession.Loading)
+            if (!MoonSession.InGame || MoonSession.Loading)
             {
                 text = "not in a game round";
                 return false;
@@ -432,7 +431,7 @@ internal static class Vehicles
         later = null;
         try
         {
-            if (!AppSession.InGame || AppSession.Loading)
+            if (!MoonSession.InGame || MoonSession.Loading)
             {
                 text = "not in a game round";
                 return false;
@@ -484,7 +483,7 @@ internal static class Vehicles
         later = null;
         try
         {
-            if (!AppSession.InGame || AppSession.Loading)
+            if (!MoonSession.InGame || MoonSession.Loading)
             {
                 text = "not in a game round";
                 return false;
