@@ -31,7 +31,7 @@ public class DriverTests
     private static (int Code, JsonElement Summary) Run(params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(Root, "001_part/bin", BuildDir, "InteropDriver.dll"));
+        psi.ArgumentList.Add(Path.Combine(Root, "InteropDriver/bin", BuildDir, "InteropDriver.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         string output = p.StandardOutput.ReadToEnd();
